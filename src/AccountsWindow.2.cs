@@ -30,32 +30,6 @@ internal sealed partial class AccountsWindow : Form {
         }
     }
 
-    private async Task ShowAnalysisHistory() {
-        await SaveProjectsUpdating();
-        // History opens only when projects loaded and any pending import has been resolved.
-        if (projectBook == null || !ConnectionImport.ImportPending(pendingSend, notes)) return;
-        var items = new List<LinkedInConnection>(); var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        try {
-            var contextKeys = reviewView.Contacts.Where(item => item.Selected).Select(item => item.MergeKey).ToArray();
-            // History loading is best effort; an IOException leaves the list with whatever was
-            // read before it. Duplicate merge keys are added once, compared without case.
-            foreach (var item in OutreachAnalytics.LoadBestEffort().Contacts.Where(item => contextKeys.Contains(item.MergeKey))) if (seen.Add(item.MergeKey)) items.Add(item.Connection);
-        } catch (IOException) { }
-        foreach (var contact in items) reviewView.MergeContactDetails(contact);
-        // The current contact is saved with its draft and moved to the front of the list,
-        // replacing any older copy with the same merge key.
-        if (currentReview != null) { items.RemoveAll(item => string.Equals(item.MergeKey, currentReview.Contact.MergeKey, StringComparison.OrdinalIgnoreCase)); LinkedInConnection record = reviewView.SaveContactDetails(currentReview, draft.Text).Contact; reviewView.UpdateContactDetails(record); items.Insert(0, record); }
-        using (var dialog = new OutreachHistoryDialog(projectBook, currentReview != null)) {
-            dialog.SetContacts(items); if (dialog.ShowDialog(this) != DialogResult.Yes) return;
-            if (dialog.ImportResult) { ImportWebsiteResult(); return; }
-            var action = dialog.Action;
-            // Every change of context goes through ChangeContext so the editors and the project
-            // selection switch together.
-            if (action == OutreachHistoryAction.LoadSelected && dialog.SelectedContact != null) await ChangeContext(() => { reviewView.ShowSelectedReview(dialog.SelectedContact); currentReview = reviewView.Current; });
-            else if (action == OutreachHistoryAction.LoadSelected && dialog.SelectedProject != null) await ChangeContext(() => { if (reviewView.Current != null) currentReview = reviewView.SaveContactDetails(currentReview, draft.Text); projectBook = SaveProject(projectBook, projectBook.WithProjectSelected(dialog.SelectedProject)); LoadChat(true); LoadProjectDraft(); });
-            else if (action == OutreachHistoryAction.StartManual) await ChangeContext(() => { reviewView.Close(); currentReview = null; reviewAssessment = reviewAssessmentSource = null; notes.Clear(); draft.Clear(); clearAnalysis(); projectBook = SaveProject(projectBook, projectBook.WithProject(null)); });
-        }
-    }
 
     private ContactPromptSettings PromptSettings {
         get { return new ContactPromptSettings(ActiveProject, guidedContact ? reviewView.Setup : null); }
@@ -123,10 +97,6 @@ internal sealed partial class AccountsWindow : Form {
         card.Controls.Add(content); return card;
     }
 
-    private async Task OpenSelectedPage() {
-        try { if (UITour.ActivateWorkstation(startWorkstation)) await ShowStartWorkstation(); else if (UITour.WasTakeoverCancelled(this)) return; } catch (Exception error) { if (!IsOperationError(error)) throw; }
-        await OpenGettingStarted();
-    }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031")]
     private async void StartReviewAnalysis(ContactReview item) {
@@ -137,45 +107,7 @@ internal sealed partial class AccountsWindow : Form {
         await StartAnalysis(item); PulseContextAction();
     }
 
-    private async Task StartAnalysis(ContactReview item, bool guided = false) {
-        providerSearch = reviewView.AutomaticClassification || reviewView.RefreshWebAssessment;
-        // The workspace generation is captured before any await, so FinishGuidedAnalysis can tell
-        // whether the workspace changed during the analysis.
-        int? saveWorkspaceGeneration = guided ? (int?)reviewView.WorkspaceGeneration : null;
-        if (!guided) projectBook = projectBook.WithGeneralAnalysis(null);
-        OutreachProject current = ActiveProject; string specific = current != null && item == null ? current.Profile.PrimaryCompany : ContactReviewPrompt.SpecificCompany(item);
-        // A new web research key is created only when a company is known and no API provider is
-        // configured; it selects the verified research prompt below.
-        webResearchKey = specific == null || ProviderConfigured ? null : Guid.NewGuid().ToString("N"); clearAnalysis();
-        draft.Clear(); notes.Clear();
-        var settings = guided && current != null && item == null ? new ContactPromptSettings(WebsiteVerifiedPrompts.PublicDiscovery(current, current.Profile.PrimaryCompany, webResearchKey)) : PromptSettings;
-        if (!UsesWebsiteForAnalysis) try {
-            await LoadModels();
-            // Stops when the models step leaves no way to analyze: no usable or renewable plan
-            // session for the built-in provider, or an empty model list for an API provider.
-            if (!ProviderConfigured ? !CanAnalyze && !CanRenew : models.Items.Count == 0) return;
-        } catch (Exception error) when (IsOperationError(error)) {
-            // A model loading error aborts preparation unless the website route is in use.
-            SetFeedback("Load models before preparing the prompt.", Red); if (!UsesWebsiteForAnalysis) return;
-        }
-        notes.Text = UsesWebsiteForAnalysis || webResearchKey == null ? ContactReviewPrompt.Build(item, settings) : WebsiteVerifiedPrompts.Build(settings.ResearchTemplate);
-        if (notes.Text.Length == 0) {
-            SetFeedback("There is nothing to prepare for this request.", Muted);
-            LogEvent("no-prepared-prompt", "No prompt or automatically included context was available when AI Analyze \"" + (current == null ? "Messages" : current.Name) + "\" was selected.");
-        } else if (UsesWebsiteForAnalysis) { CopyOutringConnectPrompt(); if (current != null && !WorkspacesDiffer(current)) await SaveProjectsUpdating(); }
-        else { await RunOutreachAnalysis(true); if (current != null && !WorkspacesDiffer(current)) await SaveProjectsUpdating(); }
-        // The structured web save is armed only for a guided request with no open review, a prompt
-        // of 1 to 250000 characters and no conflicting pending send, and only when no operation is
-        // still running.
-        if (operation == null) structuredWebSave = guided && reviewView.Current == null && notes.Text.Length > 0 && notes.Text.Length <= 250000 && (pendingSend == null || ConnectionImport.ImportPending(pendingSend, notes)) ? (Action)(() => structuredWebSave = null) : null;
-        if (saveWorkspaceGeneration.HasValue) await FinishGuidedAnalysis(saveWorkspaceGeneration.Value);
-        UpdateControls();
-    }
 
-    private async void OpenLinkedInProfile(string url) {
-        CopyDraft();
-        try { Process.Start(url); } catch (System.ComponentModel.Win32Exception) { SetFeedback("Windows could not open LinkedIn. The message was copied.", Muted); }
-    }
 
     private void ShowAssessment() {
         string url = ConnectionImport.ProfileAddress(reviewAssessmentSource);
@@ -183,16 +115,6 @@ internal sealed partial class AccountsWindow : Form {
         using (var dialog = new ContactAssessmentDialog(contact.Name, reviewAssessment, ConnectionImport.ProfileAddress(contact.ProfileUrl), url)) if (dialog.ShowDialog(this) == DialogResult.Yes) OpenLinkedInProfile(url);
     }
 
-    private async void RecordCurrentReview() {
-        if (Interaction.MsgBox("Clear the current contact from this launch?", MsgBoxStyle.OkCancel | MsgBoxStyle.Question, Text) != MsgBoxResult.Ok) return;
-        // Stops when the outcome could not be recorded or the window began closing while awaiting.
-        if (!await reviewView.Advance(ContactReviewOutcome.Done, PromptSettings) || closing) return;
-        reviewView.Close(); currentReview = null; reviewAssessment = reviewAssessmentSource = null; notes.Clear(); draft.Clear(); clearAnalysis();
-        // Only the selected project has its next prompt cleared; the other projects are copied
-        // through unchanged.
-        OutreachProject current = ActiveProject; if (current != null) projectBook = SaveProject(projectBook, projectBook.WithProject(projectBook.Projects.Select((item, position) => position == projectBook.SelectedIndex ? current.ClearNextPrompt() : item).ToArray(), projectBook.SelectedIndex));
-        UpdateControls();
-    }
 
     private void LoadAccount() {
         try { account = store.Read<Account>("chat"); }
@@ -206,11 +128,6 @@ internal sealed partial class AccountsWindow : Form {
             UpdateControls();
             return;
         }
-        using (var setup = new OAuthSetupForm(OAuth.CanPrompt ? "You allow OpenAI to return a verified account token to this computer." : "Paste the completed sign-in page address into OutNet; the browser did not report it directly.")) {
-            if (setup.ShowDialog(this) != DialogResult.Yes) return;
-            LoadAccount();
-            await LoadModels();
-        }
     }
 
     private void Disconnect() {
@@ -223,24 +140,25 @@ internal sealed partial class AccountsWindow : Form {
         var provider = ActiveProvider;
         if (!provider.BuiltIn) {
             var key = providerKey; if (!ProviderConfigured) return Task.FromResult(0);
-            return Work("Loading " + provider.Name + " models…", TimeSpan.FromSeconds(50), async token => {
-                var listed = await ProviderAnalysis.LoadModels(key, token);
+            return RunOperation("Loading " + provider.Name + " models…", TimeSpan.FromSeconds(50), async token => {
+                var listed = await ProviderAnalysis.ListModels(provider, key, token);
                 // A result is discarded if the provider key changed while the request was running,
                 // so one provider's models never show under another.
                 if (token.IsCancellationRequested || providerKey != key) return;
                 if (listed.Length == 0) throw new InvalidOperationException(provider.Name + " returned no compatible text models.");
-                SetModels(listed, provider.DefaultModel); UpdateControls();
+                verifiedProviders.Add(provider.Id);
+                SetModels(listed, preferences.Model); UpdateControls();
                 SetFeedback(provider.Name + " models refreshed. Analysis will still be requested only when you choose.", Muted);
             });
         }
         if (!CanAnalyze && !CanRenew) return Task.FromResult(0);
-        return Work("Loading models available through your ChatGPT plan…", TimeSpan.FromSeconds(50), async token => {
-            var loaded = await UseChatSession((session, sessionToken) => session.Models(sessionToken), token);
-            var available = ChatGptModelCatalog.Visible(loaded.Items);
+        return RunOperation("Loading models available through your ChatGPT plan…", TimeSpan.FromSeconds(50), async token => {
+            var loaded = await UsePremiumClient((session, sessionToken) => AnalysisClient.ListModels(session, sessionToken), token);
+            var available = loaded;
             if (available.Length == 0) throw new InvalidOperationException("This plan did not return compatible analysis models.");
             // The model with medium effort is preferred; without one, the default visible slug is
             // used.
-            SetModels(available, available.FirstOrDefault(item => item.Effort == ChatReasoningEffort.Medium)?.Slug ?? ChatGptDefaults.VisibleModelSlug);
+            SetModels(available, available.FirstOrDefault(item => item.Effort == "medium")?.Slug ?? preferences.Model);
             UpdateControls(); SetFeedback("ChatGPT models are ready. Choose an effort, then click Run.", Muted);
         });
     }
@@ -258,35 +176,31 @@ internal sealed partial class AccountsWindow : Form {
         selected = selected.WithEffort(preferences.Effort);
         if (preferences.ConfirmDraftReplacement && draft.TextLength > 0 && MessageBox.Show(this, "Replace the current draft when the new analysis finishes?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return Task.FromResult(0);
         var settings = PromptSettings;
-        return Work("Connecting to ChatGPT…", TimeSpan.FromMinutes(5), token => CompleteAnalysis(selected, input, settings, AnalysisProgress.For(operation, token), token));
+        return RunOperation("Connecting to ChatGPT…", TimeSpan.FromMinutes(5), token => CompleteAnalysis(selected, input, settings, new AnalysisProgress(), token));
     }
 
     private async Task CompleteAnalysis(ChatModel selected, string input, ContactPromptSettings settings, AnalysisProgress progress, CancellationToken token) {
-        AnalysisResult result = await UseChatSession(async (session, sessionToken) => {
-            progress.SetWaiting("Checking your ChatGPT plan");
-            var models = await session.Models(sessionToken);
-            progress.SetWaiting("Waiting for ChatGPT to answer");
-            return await session.Analyze(selected, input, settings, sessionToken);
+        ContactAssessment result = await UsePremiumClient(async (session, sessionToken) => {
+            progress.Stage("Checking your ChatGPT plan");
+            progress.Stage("Waiting for ChatGPT to answer");
+            return await AnalysisClient.Assess(session, selected, input, currentReview == null ? null : currentReview.Contact.ProfileUrl, sessionToken, null, settings.Rules, null, currentReview == null ? null : currentReview.Contact, settings.ReferenceNotes, progress, true);
         }, token);
         // Results arriving after cancellation or during close are dropped, so they do not write
         // into controls that are being disposed.
         if (token.IsCancellationRequested || closing) return;
         currentAnalysisTurn = null;
-        string assessment = result.HasAssessment ? result.Assessment.ToDisplayText() : null;
+        string assessment = result.Summary;
         // Without a structured draft, the whole response text is used as the draft.
-        string draftText = result.HasDraft ? result.Draft.ToDisplayText() : result.DisplayText;
-        decimal? cost = result.Usage == null ? null : Pricing.Estimate(new UsageUsd(selected.InputUsdPerToken, selected.CachedInputUsdPerToken, selected.OutputUsdPerToken), result.Usage, UsageCounts.Usd);
-        OutreachTurn turn = OutreachCostSummary.PlaceholderTurn(input, settings, selected, cost);
-        if (assessment != null && currentReview == null) turn = turn.WithCompletedAssessment(assessment);
+        string draftText = string.IsNullOrWhiteSpace(result.Draft) ? result.Analysis : result.Draft;
+        OutreachTurn turn = new OutreachTurn { Prompt = input, Context = "ChatGPT · " + selected, Draft = draftText, Summary = assessment, Analysis = result.Analysis, Rules = settings.Rules };
         // When the turn cannot be saved, the result is not applied to the editors;
         // SaveAnalysisTurn has already set the feedback.
         if (!SaveAnalysisTurn(projectBook == null ? null : ActiveProject, turn)) return;
         LogEvent("analysis-response", "The notes were interpreted and a response was received. The details were stored in the latest analysis turn.");
         assessmentEditor.Clear(); guidedContact = false;
-        if (currentReview != null) { reviewAssessment = assessment; reviewAssessmentSource = preparedSource; assessmentEditor.Text = reviewAssessment; audit.DailyView(currentReview); UpdateControls(); }
-        else if (assessment != null) { LinkedInConnection contact = reviewView.SaveContactDetails(null, draftText).Contact; contact.Assessment = assessment; contact.LastAssessedAt = (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond; if (contact.CampaignListSetAt == 0) contact.CampaignListSetAt = contact.LastAssessedAt; ContactReview saved = reviewView.AddContact(contact); currentReview = saved; if (preferences.OpenReviewAfterSave) reviewView.ShowSelectedReview(saved); reviewAssessment = assessment; reviewAssessmentSource = null; assessmentEditor.Text = assessment; audit.DailyView(saved); UpdateControls(); }
-        if (preferences.AutoCopyDraft && draft.Text.Length > 0) CopyDraft(); else if (currentAnalysisTurn != null && (currentReview != null || ActiveProject != null)) await SaveProjectsUpdating();
-        SetFeedback(cost == null ? "Analysis delivered." : "Delivered · Cost " + cost.Value.ToString("0.000000"), Green);
+        if (currentReview != null) { reviewAssessment = assessment; reviewAssessmentSource = null; SetAssessmentText(assessment); }
+        draft.Text = AnalysisPresentation.WindowsText(draftText); evidence.ShowAnalysis(result.Analysis, false, null); UpdateControls();
+        SetFeedback("Analysis delivered.", Green);
     }
 
     private bool SaveAnalysisTurn(OutreachProject project, OutreachTurn turn) {
@@ -307,7 +221,7 @@ internal sealed partial class AccountsWindow : Form {
         // operation slot, and it waits until the account's earliest refresh time.
         if (operation != null || account == null || !OAuth.HasRefreshToken(account) || !CanRenew || OAuth.Now < account.EarliestRefreshAt) return;
         operation = new CancellationTokenSource(); UpdateControls();
-        try { await Renew(operation.Token); if (!closing) SetFeedback("ChatGPT was renewed automatically.", Muted); }
+        try { await RenewSession(operation.Token); if (!closing) SetFeedback("ChatGPT was renewed automatically.", Muted); }
         catch (Exception error) { if (!IsOperationError(error)) throw; if (!closing) SetFeedback(error is OperationCanceledException ? "Automatic renewal was cancelled." : "Automatic renewal failed.", Red); }
         finally { operation.Dispose(); operation = null; if (!closing) UpdateControls(); }
     }
@@ -319,17 +233,9 @@ internal sealed partial class AccountsWindow : Form {
         if (!CanAnalyze) { if (!CanRenew) { RequireAnalysisAccess(); throw new InvalidOperationException("OutNet will renew the saved Analysis session automatically."); } await RenewSession(token); }
         // A 401 from the request triggers one renewal and one retry only; a second 401 propagates
         // to the caller.
-        try { return await request(account, token); } catch (ChatRequestException error) when (error.Status == HttpStatusCode.Unauthorized && CanRenew) { await RenewSession(token); return await request(account, token); }
+        try { return await request(account, token); } catch (ChatAccessRejectedException) when (CanRenew) { await RenewSession(token); return await request(account, token); }
     }
 
-    private async Task RenewSession(CancellationToken token) {
-        // The token is checked after the refresh returns, so a cancelled request does not replace
-        // the account that is in use.
-        Account renewed = await OAuth.RefreshAccount(account, token); token.ThrowIfCancellationRequested();
-        // LoadAccount reads the account back from the store after saving; if the save failed,
-        // SaveRenewedAccount has already thrown and the in-memory account stays the renewed one.
-        account = renewed; renewalRetryAt = 0; SaveRenewedAccount(true); LoadAccount();
-    }
 
     private void SaveRenewedAccount(bool reportFailure) {
         // When saving fails, renewalNeedsSaving records the pending write so it can be retried

@@ -59,7 +59,7 @@ internal sealed partial class AccountsWindow : Form
         bool openAi;
 
         using (var dialog = new SettingsDialog(preferences, builtInModels, reviewView.WordFolder,
-            HandleSettingsDialogRequest, ReadSettingsDialogValue, OpenDataFolder))
+            ChooseWordFolder, SelectedWordFolder, OpenDataFolder))
         {
             var result = dialog.ShowDialog(this);
             // OK saves settings, and Yes saves them and then opens the AI page; any other result,
@@ -95,7 +95,7 @@ internal sealed partial class AccountsWindow : Form
         // The preferred model is reselected only when it changed; if no entry matches, FindIndex
         // returns -1 and Math.Max falls back to the first model.
         if (ActiveProvider.BuiltIn && availableModels.Length > 0 && previousModel != preferences.Model)
-            models.SelectedIndex = Math.Max(0, Array.FindIndex(availableModels, MatchesPreferredModel));
+            models.SelectedIndex = Math.Max(0, Array.FindIndex(availableModels, IsSelectedModel));
 
         UpdateEffortMenu();
         UpdateControls();
@@ -145,12 +145,12 @@ internal sealed partial class AccountsWindow : Form
 
     private async void PasteAiResultButton_Click(object sender, EventArgs e)
     {
-        await PasteAiResult();
+        await PasteWebsiteResult();
     }
 
     private async void ImportResponseButton_Click(object sender, EventArgs e)
     {
-        await ImportCopiedResponse();
+        await ImportWebsiteResult();
     }
 
     private async void PasteResearchButton_Click(object sender, EventArgs e)

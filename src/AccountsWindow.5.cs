@@ -27,7 +27,7 @@ internal sealed partial class AccountsWindow : Form {
         if (selectedPage == chatPage) {
             RefreshAiPage();
             var provider = ActiveProvider;
-            await OpenEmbeddedChat();
+            await OpenEmbeddedIfAvailable();
             // The await can outlast the page or provider the user had; models load only if the
             // form is still open, the chat page is still selected, the provider is unchanged and
             // the list is still empty.
@@ -47,7 +47,7 @@ internal sealed partial class AccountsWindow : Form {
     private async void AnalyzeContact(ContactReview item) {
         await StartAnalysis(item, false);
     }
-    private async Task RestoreWorkspaceAsync(ContactReview item, bool guided) {
+    private async Task StartAnalysis(ContactReview item, bool guided = false) {
         if (!CheckLicenseAccess()) return;
         // No restore while an analysis or a send is pending, and guided mode needs fast track.
         if (operation != null || pendingSend != null || guided && !CanUseFastTrack) return;
@@ -80,12 +80,12 @@ internal sealed partial class AccountsWindow : Form {
         // contact hint only when that text still stands.
         if (!closing && selectedPage == analysisPage && feedback.Text == "Ready to analyze.") SetFeedback(fallback, Muted);
     }
-    private async void OpenLink(string url) {
+    private async void OpenLinkedInProfile(string url) {
         if (!CheckLicenseAccess() || ConnectionImport.ProfileAddress(url) == null) return;
         SelectPage(linkedInPage);
         await linkedInSite.OpenProfile(url);
     }
-    private async Task StartFollowUpFromWebsitePromptAsync() {
+    private async Task StartWebsiteChat() {
         if (!SelectAiProvider(AiProvider.Find("chatgpt"))) return;
         // Taken before any page switch so the follow-up uses the project active when it was
         // started.
@@ -101,7 +101,7 @@ internal sealed partial class AccountsWindow : Form {
         if (UsesAiBrowser(ActiveProvider)) OpenProviderInBrowser(ActiveProvider, url);
         else await chatSite.OpenChatStart(url);
     }
-    private async Task ChooseOutreachProjectAsync() {
+    private async Task ChooseProject() {
         if (!FlushWorkspace()) return;
         using (var dialog = new OutreachProjectDialog(projectBook, chatSite.VisibleChatProject)) {
             var result = dialog.ShowDialog(this);

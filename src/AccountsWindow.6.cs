@@ -30,7 +30,7 @@ internal sealed partial class AccountsWindow : Form
         }
         await RunOutreachAnalysis(true);
     }
-    private async System.Threading.Tasks.Task AcceptDraft()
+    private async System.Threading.Tasks.Task AcceptGuided()
     {
         if (!guidedAccept.Enabled || !CheckLicenseAccess() || !FlushWorkspace()) return;
         PendingSend saved = new PendingSend(); saved.Contact = currentReview; saved.Message = draft.Text; saved.Assessment = reviewAssessment; saved.Source = reviewAssessmentSource; saved.Analysis = evidence.Source;
@@ -46,7 +46,7 @@ internal sealed partial class AccountsWindow : Form
         SelectPage(linkedInPage); pageDetail.Text = copied ? "Draft copied. Choose Message, paste it, and send." : "Clipboard busy. Select LinkedIn again to retry, or return to the draft.";
         await linkedInSite.OpenProfile(pendingSend.Contact.Contact.ProfileUrl);
     }
-    private async System.Threading.Tasks.Task ResolvePendingSend(ReviewOutcome outcome)
+    private async System.Threading.Tasks.Task ConfirmGuided(ReviewOutcome outcome)
     {
         if (pendingSend == null || operation != null || !FlushWorkspace()) return;
         var resolved = pendingSend;
@@ -63,7 +63,7 @@ internal sealed partial class AccountsWindow : Form
         ClearCurrentAnalysis();
         await DraftNextGuided(!preferences.ContinueGuidedQueue);
     }
-    private async System.Threading.Tasks.Task RestorePendingSend()
+    private async System.Threading.Tasks.Task RestorePendingDraft()
     {
         PendingSend saved = pendingSend;
         if (saved == null || !FlushWorkspace() || !ClearPendingSend()) return;
@@ -91,7 +91,7 @@ internal sealed partial class AccountsWindow : Form
     }
     private async void ImportCopiedProfile()
     {
-        await ImportCopiedResponse();
+        await ImportWebsiteResult();
     }
 
     private async void ConnectAi()

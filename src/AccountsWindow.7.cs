@@ -30,7 +30,7 @@ internal sealed partial class AccountsWindow : Form {
         else await LoadModels();
     }
 
-    private async Task OpenSelectedPage() {
+    private async Task ConfigureProvider() {
         var provider = ActiveProvider;
         if (provider.BuiltIn && OAuth.PlanConnectionAvailable) {
             pageDetail.Text = "Complete ChatGPT authorization in your default browser.";
@@ -54,10 +54,10 @@ internal sealed partial class AccountsWindow : Form {
         if (provider.Id == "gemini") {
             OpenProviderInBrowser(provider, provider.KeyPage);
             return; }
-        if (provider.HasApi) await ConfigureProvider();
+        if (provider.HasApi) await ConnectSelectedProvider();
     }
 
-    private async Task EditWebResearchKey() {
+    private async Task ConfigureWebResearch() {
         if (operation != null || !CheckLicenseAccess()) return;
         const string exaKeyPage = "https://dashboard.exa.ai/api-keys";
         using (var dialog = new Form {Text = "Public web research with Exa",
@@ -109,7 +109,7 @@ internal sealed partial class AccountsWindow : Form {
             if (candidate.Length == 0) candidate = webResearchKey;
             if (candidate == null || !Regex.IsMatch(candidate, @"\A[A-Za-z0-9_-]+\z")) {
                 MessageBox.Show(this, "Enter a valid Exa API key.", Text); return; }
-            await Work("Checking the Exa web research connection…", TimeSpan.FromSeconds(50), async token => {
+            await RunOperation("Checking the Exa web research connection…", TimeSpan.FromSeconds(50), async token => {
                 await ProspectWebResearch.Validate(candidate, token);
                 // Cancellation is checked after validation so a search that finished after the
                 // 50-second limit or a cancel request does not still save the key.

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 sealed partial class AccountsWindow : Form
 {
-    async Task tg(string detail)
+    async Task ShowChatGptWebsite(string detail)
     {
         // Returns when switching to this provider is refused.
         if (!SelectAiProvider(AiProvider.Find("chatgpt"))) return;
@@ -22,7 +22,7 @@ sealed partial class AccountsWindow : Form
         await chatSite.ShowChatWebsite();
     }
 
-    async Task ir(string text)
+    async Task PasteResearchText(string text)
     {
         // Import is ignored while an operation or a pending send is active, so two results cannot
         // be applied to the same contact at once.
@@ -38,7 +38,7 @@ sealed partial class AccountsWindow : Form
         }
     }
 
-    async Task tf()
+    async Task PasteWebsiteResult()
     {
         if (operation != null || pendingSend != null) return;
         string draft, analysis, assessment;
@@ -57,7 +57,7 @@ sealed partial class AccountsWindow : Form
         }
     }
 
-    async Task td()
+    async Task ImportWebsiteResult()
     {
         if (operation != null || pendingSend != null) return;
         string text;
@@ -93,7 +93,7 @@ sealed partial class AccountsWindow : Form
         await embedded.Open();
     }
 
-    async Task rt()
+    async Task CopyToActiveAi()
     {
         var provider = ActiveProvider;
         if (provider.IsLocal) return;
@@ -162,7 +162,7 @@ sealed partial class AccountsWindow : Form
         UpdateNavigation();
     }
 
-    async Task tc()
+    async Task ConnectSelectedProvider()
     {
         var provider = ActiveProvider;
         if (!provider.HasApi || operation != null) return;
@@ -201,7 +201,7 @@ sealed partial class AccountsWindow : Form
             option.CheckedChanged += (sender, e) => save.Enabled = !gemini || option.Checked;
             if (gemini) input.TextChanged += (sender, e) => save.Enabled = option.Checked;
             cancel.DialogResult = DialogResult.Cancel; dialog.CancelButton = cancel;
-            open.Click += (sender, e) => { try { Process.Start("https://ai.google.dev/gemini-api/docs/rate-limits"); } catch {} };
+            open.Click += (sender, e) => { try { Process.Start(provider.KeyPage); } catch {} };
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
@@ -236,7 +236,7 @@ sealed partial class AccountsWindow : Form
             if (candidate.Length == 0) candidate = existing;
             SelectPage(analysisPage);
             if (string.IsNullOrEmpty(candidate)) { SetFeedback("Enter an API key to connect " + provider.Name + ".", Red); return; }
-            await Work("Checking " + provider.Name + " model access…", TimeSpan.FromSeconds(50),
+            await RunOperation("Checking " + provider.Name + " model access…", TimeSpan.FromSeconds(50),
                 async token => {
                     if (!CheckLicenseAccess()) return;
                     // The key and search flag are set before models are fetched, and the secret is
@@ -245,7 +245,7 @@ sealed partial class AccountsWindow : Form
                     providerKey = candidate; providerSearch = option.Checked && !gemini;
                     await RefreshAiModels(provider, candidate, false, token);
                     if (!CheckLicenseAccess()) return;
-                    store.SaveSecret("api-" + provider.Id, candidate); verifiedProviders.Add(provider.Id);
+                    store.Save("api-" + provider.Id, new AiApiConnection { Key = candidate, BillingConfirmed = gemini && option.Checked, WebSearch = providerSearch }); verifiedProviders.Add(provider.Id);
                     ReadProviderConnection(); UpdateControls();
                 });
         }

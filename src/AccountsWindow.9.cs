@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 internal sealed partial class AccountsWindow : Form
 {
-    async Task ImportAnalysis(string analysis)
+    async Task ImportResearch(string analysis)
     {
         // Ignores blank input and any import while an operation or a pending send is active, so
         // results never land on top of running work.
@@ -47,11 +47,11 @@ internal sealed partial class AccountsWindow : Form
             ChatModel model = (ChatModel)models.SelectedItem;
             string key = providerKey;
             // Local models get eight minutes, remote ones three.
-            await Work("Generating draft and final assessment from the imported analysis…", TimeSpan.FromMinutes(provider.IsLocal ? 8 : 3), async token =>
+            await RunOperation("Generating draft and final assessment from the imported analysis…", TimeSpan.FromMinutes(provider.IsLocal ? 8 : 3), async token =>
             {
                 ContactAssessment result;
                 if (provider.BuiltIn)
-                    result = await UseChatSession<ContactAssessment>((session, cancelToken) =>
+                    result = await UsePremiumClient<ContactAssessment>((session, cancelToken) =>
                         AnalysisClient.Assess(session, model.WithEffort(preferences.Effort), prompt, null, cancelToken, null, null, null, null, null, null, false), token);
                 else
                     result = await ProviderAnalysis.Analyze(provider, key, model, prompt, false, token, null);

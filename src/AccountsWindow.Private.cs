@@ -117,7 +117,7 @@ internal sealed partial class AccountsWindow : Form {
     }
 
     async void FindPeopleFrom(object sender, EventArgs e) { await FindPeople(); }
-    async void BeginGuidedFrom(object sender, EventArgs e) { await BeginGuided(); }
+    async void BeginGuidedFrom(object sender, EventArgs e) { await FastTrackNext(); }
     async void AcceptGuidedFrom(object sender, EventArgs e) { await AcceptGuided(); }
     async void SkipGuidedFrom(object sender, EventArgs e) { await SkipGuided(); }
     async void ConfirmGuidedFrom(object sender, EventArgs e) { await ConfirmGuided(ReviewOutcome.Sent); }

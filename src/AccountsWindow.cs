@@ -37,14 +37,6 @@ internal sealed partial class AccountsWindow : Form {
         return layout;
     }
 
-    private async Task OpenSettings() {
-        AppPreferences updated = await PreferencesWindow.ShowPreferences(this, preferences, ActiveProvider, preferencesController, new ClipboardClearer());
-        // Null means the dialog was dismissed without changes, so nothing is saved or announced.
-        if (updated == null) return;
-        SavePreferences(updated);
-        UpdateControls();
-        SetFeedback("Preferences saved.", Muted);
-    }
 
     private bool SavePreferences(AppPreferences updated) {
         // A failed save leaves the in-memory preferences unchanged, so callers can report failure
@@ -106,7 +98,7 @@ internal sealed partial class AccountsWindow : Form {
         // shows while another page is selected.
         if (page == analysisPage) draftReady = false;
         pageTitle.Text = page == analysisPage ? currentReview == null ? "Outreach" : currentReview.Contact.Name : page == chatPage ? ActiveProvider.Name : "LinkedIn";
-        pageDetail.Text = page == analysisPage ? currentReview == null ? "Select a contact or load the next pending review." : "Review the analysis, edit the draft, and record the outcome." : page == chatPage ? "Use your own account with the selected AI tool." : "Choose where to use the website.";
+        pageDetail.Text = PageDetail(page);
         UpdateNavigation();
     }
 
@@ -239,24 +231,24 @@ internal sealed partial class AccountsWindow : Form {
         layout.Controls.Add(feedback, 0, 4);
         WireGuidedActions();
 
-        connect.Click += async delegate { await SignIn(); };
+        connect.Click += async delegate { await Connect(); };
         disconnect.Click += delegate { Disconnect(); };
-        refresh.Click += async delegate { await RefreshSelectedProvider(); };
+        refresh.Click += async delegate { await LoadModels(); };
         // Turning off mnemonics stops an ampersand in the button text from becoming an access-key
         // underline.
         run.UseMnemonic = openReviewProfile.UseMnemonic = false;
-        run.Click += async delegate { await RunOutreach(); };
+        run.Click += async delegate { await RunOutreachAnalysis(); };
         projects.Click += async delegate { await ChooseProject(); };
         newChat.Click += delegate { StartOutreachChat(); };
         startWebsiteChat.Click += async delegate { await StartWebsiteChat(); };
         resetPrompt.Click += delegate { RestoreGeneratedPrompt(); };
         previewPrompt.Click += delegate { PreviewAnalysisRequest(); };
-        copyToChat.Click += async delegate { await CopyPromptForDefaultChat(); };
+        copyToChat.Click += async delegate { await CopyToActiveAi(); };
         pasteWebsiteResult.Click += async delegate { await PasteWebsiteResult(); };
         importWebsiteResult.Click += async delegate { await ImportWebsiteResult(); };
-        pasteResearch.Click += async delegate { await PasteResearch(); };
+        pasteResearch.Click += async delegate { await PasteResearchText(null); };
         generateFromResearch.Click += async delegate { await GenerateFromResearch(); };
-        history.Click += async delegate { await ShowHistory(); };
+        history.Click += async delegate { await ShowAnalysisHistory(); };
         cancel.Click += delegate {
             // Cancel does nothing when no operation is running. The flag lets the operation tell a
             // user cancellation apart from other cancellations.
@@ -265,7 +257,7 @@ internal sealed partial class AccountsWindow : Form {
             operation.Cancel();
         };
         viewAssessment.Click += delegate { ShowAssessment(); };
-        recordOutcome.Click += delegate { RecordCurrentReview(); };
+        recordOutcome.Click += delegate { RecordOutcome(); };
         openReviewProfile.Click += delegate {
             if (currentReview == null) return;
             // The draft is copied before the profile opens, so it is ready to paste. If the copy
@@ -358,13 +350,6 @@ internal sealed partial class AccountsWindow : Form {
         projectBook = updated; UpdateControls(); return true;
     }
 
-    private async Task ChooseProject() {
-        // Changing projects during an operation could swap the prompt context under the running
-        // request.
-        if (operation != null) { SetFeedback("Wait for the current operation to finish.", Red); return; }
-        OutreachProjectBook updated = await ProjectWindow.Select(this, projectBook);
-        if (updated != null) { if (!SaveProjects(updated)) return; RefreshGeneratedPrompt(); SetFeedback("Project saved.", Green); }
-    }
 
     private void StartOutreachChat() {
         // Assumes a project book and an active project are present, since both are dereferenced
@@ -374,26 +359,6 @@ internal sealed partial class AccountsWindow : Form {
         SetFeedback("Started a local OutNet chat. Use Start in ChatGPT for a chat in your account.", Green);
     }
 
-    private async Task StartWebsiteChat() {
-        if (ActiveProvider.IsOpenAI) {
-            // A failed write of the guide state is ignored, and the website chat still opens.
-            try { store.Save("linkedin-guide-state", new LinkedInGuideState { SkippedPage = "chat" }); } catch (Exception exception) {
-                if (!IsOperationError(exception)) throw;
-            }
-            OpenWebsiteChat();
-            return;
-        }
-        // Close is allowed through and the state is set to working only for this call. The finally
-        // block restores both, even if closing throws.
-        allowAppClose = true;
-        currentState = State.Working;
-        try { Close(); }
-        finally { allowAppClose = false; currentState = State.Idle; UpdateVisibility(false); }
-        // The default prompt is placed on the clipboard before the provider's page opens, so the
-        // user can paste it straight away.
-        if (!string.IsNullOrWhiteSpace(OutreachProject.DefaultWebsitePrompt)) await WebsitePromptClipboard.Set(OutreachProject.DefaultWebsitePrompt);
-        OAuth.OpenBrowser(ActiveProvider.ManualUrl);
-    }
 
     private string GeneratedPrompt() {
         if (currentReview == null) return "";
@@ -425,5 +390,22 @@ internal sealed partial class AccountsWindow : Form {
         // Asks for confirmation only when the notes differ from the generated prompt; unedited
         // notes are replaced directly.
         if (notes.Text == generatedNotes || MessageBox.Show(this, "Replace the current prompt with the generated prompt for this contact?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) SetGeneratedPrompt();
+    }
+    // Draws attention to the next action once a queue contact is loaded.
+    private void PulseContextAction() { if (guidedAccept.Visible) guidedAccept.Focus(); else run.Focus(); }
+    // A diagnostic trace only: logging never interrupts the operation that reports it.
+    private static void LogEvent(string eventName, string details) {
+        try { System.Diagnostics.Trace.WriteLine(eventName + ": " + details, "OutNet"); } catch (Exception) { }
+    }
+    private string PageDetail(Panel page) {
+        return page == analysisPage ? currentReview == null ? "Select a contact or load the next pending review." : "Review the analysis, edit the draft, and record the outcome." : page == chatPage ? "Use your own account with the selected AI tool." : "Choose where to use the website.";
+    }
+    // Runs inside the caller's operation, so it starts none of its own; an empty list throws so a
+    // bad key is never saved.
+    private async Task RefreshAiModels(AiProvider provider, string key, bool announce, System.Threading.CancellationToken token) {
+        ChatModel[] listed = await ProviderAnalysis.ListModels(provider, key, token);
+        if (listed.Length == 0) throw new InvalidOperationException(provider.Name + " returned no compatible text models.");
+        SetModels(listed, preferences.Model); UpdateControls();
+        if (announce) SetFeedback(provider.Name + " models refreshed.", Muted);
     }
 }

@@ -117,55 +117,6 @@ internal sealed partial class AccountsWindow : Form {
             providerSearch = !gated && savedProviderConnection.WebSearch;
         } catch (Exception ex) { if (!IsOperationError(ex)) throw; }
     }
-    async Task ConfigureWebResearch() {
-        using var dialog = new WebResearchConfigWindow(webResearchKey, dataDirectory);
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        webResearchKey = dialog.Key;
-        var changed = new AiApiConnection();
-        // An empty dialog result leaves WebSearch false, so the saved record turns web research
-        // off.
-        if (webResearchKey != null) changed.WebSearch = true;
-        try { await SaveAiApiConnection(changed); }
-        catch (Exception ex) {
-            if (!IsOperationError(ex)) throw;
-            MessageBox.Show(this, "OutNet could not save the web-research key.", "OutNet");
-            // The key stays in memory for this session even though saving failed.
-            return;
-        }
-        UpdateAiConnectionActions(); UpdateControls();
-        SetFeedback("Exa web research is ready for local model analysis.", Green);
-    }
-    async Task ConfigureProvider() {
-        var provider = ActiveProvider; var modelValue = models.SelectedItem as ChatModel;
-        if (provider.IsLocal) {
-            await Work("Checking Ollama…", TimeSpan.FromMinutes(2), async token => {
-                try {
-                    // Default Ollama port; any JSON without a "models" array throws and is handled
-                    // as "not running".
-                    var response = await Http.GetStringAsync("http://127.0.0.1:11434/api/tags", token);
-                    var names = new List<string>();
-                    using (var document = JsonDocument.Parse(response)) {
-                        var list = document.RootElement.GetProperty("models"); for (var i = 0; i < list.GetArrayLength(); i++) names.Add(list[i].GetProperty("name").GetString());
-                    }
-                    SetStatus("Ollama is running.", Green); MessageBox.Show(this, names.Count == 0 ? "Ollama is running, but no local model is downloaded." : "Local models:\n" + string.Join("\n", names), "OutNet");
-                } catch (Exception ex) {
-                    if (!IsOperationError(ex)) throw; SetStatus("Download and start Ollama before connecting this provider.", Red);
-                    OpenWebsite("https://ollama.com/download?outnet=app");
-                }
-            }); return;
-        }
-        if (provider.BuiltIn && OAuth.PlanConnectionAvailable) {
-            await Work("Waiting for " + provider.Name + " sign-in…", TimeSpan.FromMinutes(4), async token => {
-                // After sign-in the connection is re-read and the model list cleared, so models
-                // are loaded against the new credential.
-                var result = await OAuth.Authorize(provider); await store.Save(result.StoredKey, result.Credential); OpenWebsite(result.Link); ResetLogin(); ReadProviderConnection(); models.Items.Clear(); RefreshAiPage(); UpdateControls();
-                if (provider.AllowsDirectAnalysis && models.SelectedItem is ChatModel authentication) await LoadModels(authentication, token);
-                SetStatus(provider.Name + " connected.", Green);
-            }); return;
-        }
-        if (provider.HasApi) { await ConfigureApiProvider(provider); return; }
-        OpenWebsite(provider.Url); SetStatus("Open " + provider.Name + " in your browser. OutNet saves nothing and cannot read that session.", Muted);
-    }
     Task RunProviderAnalysis(bool automatic) {
         // Returns a completed task instead of null so callers can always await the result.
         if (!CanSelectForOutreach(ActiveProvider) || !ProviderConfigured) return Task.FromResult(0);
@@ -194,25 +145,11 @@ internal sealed partial class AccountsWindow : Form {
         var key = providerKey; var search = providerSearch; var researchContact = provider.IsLocal && contact != null;
         // Local runs get 8 minutes against 3 for hosted ones, since search plus on-device
         // generation takes longer.
-        return Work(researchContact ? "Searching public sources for the contact and company…" : "Waiting for " + provider.Name + " · " + modelValue + "…", TimeSpan.FromMinutes(provider.IsLocal ? 8 : 3), async token => {
-            string result;
-            if (provider.IsLocal && contact != null) {
-                // Falls back to Ollama's default port 11434 when the provider has none set.
-                result = await RunResearchAssessment(contact, modelValue.Slug, prompt, researchKey, (provider.Port ?? 11434), token);
-            } else if (provider.IsLocal) {
-                result = await RunLocalAnalysis(modelValue.Slug, prompt, token);
-            } else if (provider.Id == "claude") {
-                result = await RunClaudeAnalysis(key, modelValue.Slug, prompt, search, token);
-            } else if (provider.Id == "gemini") {
-                result = await RunGeminiAnalysis(key, modelValue.Slug, prompt, search, token);
-            } else result = await RunOpenAiAnalysis(key, modelValue.Slug, prompt, search, token);
-            SetFeedback("AI result added" + (currentReview == null ? "" : " for " + currentReview.Contact.Name) + ". Review the text before sending.", Green);
-            // Guided contacts and runs with no contact are saved without a project.
-            SaveAnalysisTurn(currentReview == null || guidedContact ? null : ActiveProject);
+        return RunOperation(researchContact ? "Searching public sources for the contact and company…" : "Waiting for " + provider.Name + " · " + modelValue + "…", TimeSpan.FromMinutes(provider.IsLocal ? 8 : 3), async token => {
+            await AnalyzeContact(provider, modelValue, contact, researchKey, project, setup, prompt, key, search, researchContact, token);
         });
     }
     async Task OpenEmbeddedChat() {
-        PublishChatGpt();
         if (ActiveProvider.UsesChatGptWebsite) await chatSite.ShowChatWebsite();
         RevealEmbeddedChat(chatSite);
     }
@@ -236,19 +173,6 @@ internal sealed partial class AccountsWindow : Form {
         site.ApplyBrowserPreference(false);
         return site;
     }
-    async Task CopyToActiveAi() {
-        PublishChatGpt();
-        var provider = ActiveProvider; var site = EmbeddedProviderSite(provider) ?? selectedWebSite;
-        await site.CopyPromptAsync();
-        RevealEmbeddedChat(site);
-        SimpleOutreach.OutNetApp.ActiveAiSite = site;
-        // Revealed twice: the second call after 350 ms brings the site back to the front once the
-        // prompt copy and site switch have settled.
-        await Task.Delay(350);
-        RevealEmbeddedChat(site);
-        site.Focus();
-        SetWebsitePromptStatus();
-    }
     void SetWebsitePromptStatus() {
         pageDetail.Text = "Paste and submit the prompt. " + ReplyImportInstruction();
     }
@@ -259,64 +183,12 @@ internal sealed partial class AccountsWindow : Form {
         if (replyHandoff.WatchesClipboard) return "Click Copy on the full reply to import it automatically.";
         return "Copy the full reply, then press Ctrl+Shift+F9 to import it.";
     }
-    async Task ShowChatGptWebsite(string detail) {
-        PublishChatGpt(); await chatSite.ShowConversation(); SelectPage(chatPage);
-        pageDetail.Text = "Paste and submit the prompt. " + ReplyImportInstruction();
-    }
-    async Task PasteAiResult() {
-        if (Clipboard.ContainsText()) {
-            var before = await chatSite.LatestResponseFingerprintAsync();
-            await chatSite.PasteAndSubmit();
-            // Waits at most 3 seconds, polling every 150 ms, for the latest response to change; a
-            // timeout just moves on.
-            var limit = DateTime.UtcNow.AddSeconds(3);
-            while (DateTime.UtcNow < limit && await chatSite.LatestResponseFingerprintAsync() == before) await Task.Delay(150);
-        }
-        await ShowChatGptWebsite("The prompt is pasted. Finish it in PocketLink or your browser.");
-    }
     async Task ImportCopiedResponse() {
         if (!Clipboard.ContainsText()) {
             MessageBox.Show(this, "Clipboard does not contain text. Copy ChatGPT's response, then choose Import copied response.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        await PasteResearchText(AiReplyParser.Clean(Clipboard.GetText()));
-    }
-    async Task PasteResearchText(string text = null) {
-        // With no prompt written, the standard research prompt is generated and kept in the notes.
-        var prompt = notes.Text; if (string.IsNullOrWhiteSpace(prompt)) { prompt = await Prompts.ResearchPrompt(); notes.Text = prompt; }
-        ScheduleWorkspaceSave();
-        PublishChatGpt(); await OpenEmbeddedChat();
-        await chatSite.PasteAndWaitForResponse(prompt, TimeSpan.FromSeconds(4));
-        var response = AiReplyParser.Clean(text);
-        // Nothing usable was copied, so the user is told to copy the reply instead of importing an
-        // empty result.
-        if (response.Length == 0) {
-            pageDetail.Text = "Pasted into ChatGPT. Select its response, copy it, then follow the prompt at the top.";
-            pageDetail.Focus(); return;
-        }
-        // A reply starting with { or [ is treated as JSON and split into message, analysis and
-        // assessment; any other text becomes the draft only.
-        if (response.StartsWith("{", StringComparison.Ordinal) || response.StartsWith("[", StringComparison.Ordinal)) {
-            ApplyWebsiteResult(ExtractWebsiteMessage(response), ExtractWebsiteAnalysis(response), ExtractWebsiteAssessment(response));
-            return;
-        }
-        ApplyWebsiteResult(DraftFromClipboard(response), "", "");
-    }
-    async Task ImportResearch(string analysis) {
-        PublishChatGpt(); await OpenEmbeddedChat(); SelectPage(chatPage);
-        UseBrowsingLocationForImport();
-        await chatSite.InjectVisibleDraftAsync(analysis, false);
-        var draft = await AskChatGptForEmailJson("Using only the contact, company, location and research above, write one sendable introductory email. The email must open by naming the contact and saying something specific about their exact location. Include the verified company and the specific reason for reaching out. " + Prompts.MessageRules, analysis);
-        pageDetail.Text = "OutNet imported the research and asked ChatGPT to draft. Use that position at the top of this window.";
-        ApplyWebsiteResult(draft, "", "");
-    }
-    async Task GenerateFromResearch() {
-        if (browserResearch == null || browserResearch.ContactKey != currentReview.Key) UpdateControls();
-        var research = guidedContact ? notes.Text : browserResearch.Analysis;
-        var message = await AskChatGptForEmailJson("Using only the research and urgency above, write the final sendable introductory email. Open with correct ordinal grammar and the exact state or province name. " + Prompts.MessageRules, research);
-        var assessment = guidedContact ? await AskChatGptForAssessmentJson("Using only the research above, choose exactly one Urgency: Urgent, Moderate, or Not urgent. Summarise the reasons with specific plan, expiry or enrolment-date evidence. Applicable pain relief must be factual outreach context, not a fourth urgency level.", research) : browserResearch.Assessment;
-        ApplyWebsiteResult(message, research, assessment, false);
-        if (!guidedContact) browserResearch = null;
+        await PasteResearchText(Clipboard.GetText());
     }
     void ApplyWebsiteResult(string message, string analysis, string assessment, bool confirm = true, string prompt = null) {
         // Nothing to import when all three parts are empty, so an empty result never replaces

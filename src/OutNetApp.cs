@@ -346,7 +346,7 @@ class InformationDialog : Form
             catch (ExternalException) { feedback.Text = "The clipboard is busy. Try again."; }
         };
     }
-    static string SupportDetails() {
+    internal static string SupportDetails() {
         return ProductInfo.Name + " " + ProductInfo.DisplayVersion + Environment.NewLine +
             "Windows version " + Environment.OSVersion.Version + Environment.NewLine +
             "App architecture " + (Environment.Is64BitProcess ? "x64" : "x86");

@@ -180,7 +180,7 @@ internal sealed partial class AccountsWindow : Form
         chatPage.Controls.Add(BuildAiPage());
         linkedInPage.Controls.Add(BuildLinkedInPage());
         reviewView = new ReviewView(store, StartReviewAnalysis, OpenLinkedInProfile,
-            delegate { AddProspect(); }, AddProspect, delegate { return CheckLicenseAccess(); },
+            FindPeopleOnShow, AddProspect, delegate { return CheckLicenseAccess(); },
             delegate { return license.CheckProAccess(); });
         reviewView.AvailabilityChanged += delegate { UpdateControls(); };
         analysisPage.Controls.Add(BuildOutreachWorkspace());
@@ -207,7 +207,7 @@ internal sealed partial class AccountsWindow : Form
         LoadProjects();
         // Every 15 seconds the timer keeps account access alive; it starts regardless of licence
         // state.
-        expiry.Tick += async delegate { await KeepAccessAliveAsync(); };
+        expiry.Tick += OnSelectionChanged;
         expiry.Start();
     }
 
@@ -222,19 +222,17 @@ internal sealed partial class AccountsWindow : Form
     private async void UpdateLicenseAccess()
     {
         bool active;
-        string reason, idempotencyKey;
+        string reason;
         // During shutdown or in the private preview there is no licence panel to update, so the
         // method exits before touching lockedPanel, which is null in the preview.
-        if (closing || Program.IsPrivateChatGPTPreview) return;
-        // The idempotency key is taken together with the access check so the heartbeat sent below
-        // matches the state just read, even though the await in between yields the UI thread.
-        active = license.CheckAccess(out reason); idempotencyKey = license.HeartbeatIdempotencyKey();
+        if (closing) return; if (Program.IsPrivateChatGPTPreview) { OnTimer(this, EventArgs.Empty); return; }
+        active = license.CheckAccess(out reason);
         // The draft is written off the UI thread on every licence check, active or not, so a lapse
         // never loses open text; it runs before controls change state.
         await System.Threading.Tasks.Task.Run(delegate { SaveDraftAtLock(); });
         // The send bar reappears on unlock only when a send is still pending; hiding it while
         // locked keeps a pending send from being confirmed without access.
-        SetBusy(active); sendBar.Visible = active && pendingSend != null; licenseActive = active;
+        sendBar.Visible = active && pendingSend != null;
         // While locked, the one-second licence timer is restarted if it stopped, so the panel
         // keeps polling until access returns.
         lockedPanel.Visible = !active; if (active) lockedPanel.RefreshStatus();
@@ -244,9 +242,7 @@ internal sealed partial class AccountsWindow : Form
         // the page text only when access actually changes back, so a steady active state does not
         // overwrite page messages every second.
         if (!active || accessChanged) pageDetail.Text = active ? PageDetail(selectedPage) : reason;
-        // The heartbeat only runs while access is active and an account is loaded; with no account
-        // there is nothing to keep alive.
-        if (active && account != null) await KeepLicenseAndActivityAliveAsync(idempotencyKey);
+        OnTimer(this, EventArgs.Empty);
     }
 
     private void SaveDraftAtLock()
@@ -287,7 +283,7 @@ internal sealed partial class AccountsWindow : Form
                 page.Controls.Add(chatSite); chatSite.Visible = true;
                 // WebView initialisation waits until the dialog is shown so the control has a
                 // window handle to attach to.
-                page.Shown += async delegate { await chatSite.InitializeAsync(chatSite.View); };
+                page.Shown += async delegate { await chatSite.Open(); };
                 page.ShowDialog(this);
             }
             finally { page.Controls.Remove(chatSite); original.Controls.Add(chatSite); RefreshAiPage(); }
@@ -350,8 +346,7 @@ internal sealed partial class AccountsWindow : Form
         layout.Controls.Add(brand, 0, 0); layout.Controls.Add(analysisNav, 0, 1);
         layout.Controls.Add(chatNav, 0, 2); layout.Controls.Add(linkedInNav, 0, 3);
         Button settings = NavigationButton("Settings"); SetNavigationStyle(settings, false);
-        // Settings runs an update check first; the true argument marks it as user-triggered.
-        settings.Click += async delegate { await CheckForUpdate(true); };
+        settings.Click += SettingsButton_Click;
         layout.Controls.Add(settings, 0, 5);
         Button helpButton = NavigationButton("Help"); SetNavigationStyle(helpButton, false);
         helpButton.Click += delegate { using (HelpDialog help = new HelpDialog()) help.ShowDialog(this); };
@@ -366,9 +361,9 @@ internal sealed partial class AccountsWindow : Form
             licenseButton.Click += delegate { ShowLicense(); };
             layout.Controls.Add(licenseButton, 0, 8);
         }
-        analysisNav.Click += async delegate { await SelectPageAsync(analysisPage); };
-        chatNav.Click += async delegate { await SelectPageAsync(chatPage); };
-        linkedInNav.Click += async delegate { await SelectPageAsync(linkedInPage); };
+        analysisNav.Click += AnalysisButton_Click;
+        chatNav.Click += AiButton_Click;
+        linkedInNav.Click += LinkedInButton_Click;
         return layout;
     }
 }
