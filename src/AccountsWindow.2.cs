@@ -30,7 +30,6 @@ internal sealed partial class AccountsWindow : Form {
         }
     }
 
-
     private ContactPromptSettings PromptSettings {
         get { return new ContactPromptSettings(ActiveProject, guidedContact ? reviewView.Setup : null); }
     }
@@ -97,7 +96,6 @@ internal sealed partial class AccountsWindow : Form {
         card.Controls.Add(content); return card;
     }
 
-
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031")]
     private async void StartReviewAnalysis(ContactReview item) {
         if (ActiveProvider.BuiltIn && !CanAnalyze && !CanRenew) await Connect();
@@ -107,14 +105,11 @@ internal sealed partial class AccountsWindow : Form {
         await StartAnalysis(item); PulseContextAction();
     }
 
-
-
     private void ShowAssessment() {
         string url = ConnectionImport.ProfileAddress(reviewAssessmentSource);
         LinkedInConnection contact = currentReview.Contact;
         using (var dialog = new ContactAssessmentDialog(contact.Name, reviewAssessment, ConnectionImport.ProfileAddress(contact.ProfileUrl), url)) if (dialog.ShowDialog(this) == DialogResult.Yes) OpenLinkedInProfile(url);
     }
-
 
     private void LoadAccount() {
         try { account = store.Read<Account>("chat"); }
@@ -235,7 +230,6 @@ internal sealed partial class AccountsWindow : Form {
         // to the caller.
         try { return await request(account, token); } catch (ChatAccessRejectedException) when (CanRenew) { await RenewSession(token); return await request(account, token); }
     }
-
 
     private void SaveRenewedAccount(bool reportFailure) {
         // When saving fails, renewalNeedsSaving records the pending write so it can be retried

@@ -37,7 +37,6 @@ internal sealed partial class AccountsWindow : Form {
         return layout;
     }
 
-
     private bool SavePreferences(AppPreferences updated) {
         // A failed save leaves the in-memory preferences unchanged, so callers can report failure
         // without rolling anything back. Exceptions that IsOperationError does not accept still
@@ -350,7 +349,6 @@ internal sealed partial class AccountsWindow : Form {
         projectBook = updated; UpdateControls(); return true;
     }
 
-
     private void StartOutreachChat() {
         // Assumes a project book and an active project are present, since both are dereferenced
         // without a check.
@@ -358,7 +356,6 @@ internal sealed partial class AccountsWindow : Form {
         RefreshGeneratedPrompt();
         SetFeedback("Started a local OutNet chat. Use Start in ChatGPT for a chat in your account.", Green);
     }
-
 
     private string GeneratedPrompt() {
         if (currentReview == null) return "";
