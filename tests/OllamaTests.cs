@@ -63,12 +63,7 @@ public class OllamaTests
         using (OllamaStandIn.Start())
         using (AccountsWindow window = Window(data))
         {
-            ReviewView queue = Field<ReviewView>(window, "reviewView");
-            string csv = Path.Combine(data.Directory, "Connections.csv");
-            File.WriteAllText(csv, "First Name,Last Name,URL,Email Address,Company,Position,Connected On\nCara,Diaz,https://www.linkedin.com/in/cara,,Acme,CTO,03 May 2024\n");
-            Task<bool> import = (Task<bool>)Private.Call(queue, "Import", csv, false);
-            Assert.True(StartTests.Until(() => import.IsCompleted, 10000) && import.Result);
-            queue.OpenNext();
+            TestQueue.LoadContact(window, data, "Cara,Diaz,https://www.linkedin.com/in/cara,,Acme,CTO,03 May 2024");
             Assert.True(StartTests.Until(() => Text(window, "pageTitle") == "Cara Diaz"));
             // A local model assesses a queue contact only with Exa web research (api.exa.ai), so Run asks for it.
             Assert.Equal("Set up web research", Text(window, "run"));

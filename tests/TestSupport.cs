@@ -43,6 +43,20 @@ internal sealed class TestLicense
     }
 }
 
+internal static class TestQueue
+{
+    // Imports a one-contact LinkedIn export into the window's queue and loads it, as "Next pending" does.
+    internal static void LoadContact(AccountsWindow window, TestData data, string csvRow)
+    {
+        ReviewView queue = Private.Field<ReviewView>(window, "reviewView");
+        string csv = Path.Combine(data.Directory, "Connections.csv");
+        File.WriteAllText(csv, "First Name,Last Name,URL,Email Address,Company,Position,Connected On\n" + csvRow + "\n");
+        System.Threading.Tasks.Task<bool> import = (System.Threading.Tasks.Task<bool>)Private.Call(queue, "Import", csv, false);
+        Xunit.Assert.True(StartTests.Until(() => import.IsCompleted, 10000) && import.Result);
+        queue.OpenNext();
+    }
+}
+
 // Private members of the window and its views are reached by name, as the program joins them.
 internal static class Private
 {

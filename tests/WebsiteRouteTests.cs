@@ -17,12 +17,7 @@ public class WebsiteRouteTests
         AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory));
         window.Show();
         Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
-        ReviewView queue = Private.Field<ReviewView>(window, "reviewView");
-        string csv = Path.Combine(data.Directory, "Connections.csv");
-        File.WriteAllText(csv, "First Name,Last Name,URL,Email Address,Company,Position,Connected On\nAnn,Lee,https://www.linkedin.com/in/ann,,Beta,CEO,01 May 2024\n");
-        Task<bool> import = (Task<bool>)Private.Call(queue, "Import", csv, false);
-        Assert.True(StartTests.Until(() => import.IsCompleted, 10000) && import.Result);
-        queue.OpenNext();
+        TestQueue.LoadContact(window, data, "Ann,Lee,https://www.linkedin.com/in/ann,,Beta,CEO,01 May 2024");
         Assert.True(StartTests.Until(() => Text(window, "feedback") == "Select Copy prompt & open AI to use web chat."));
         return window;
     }
