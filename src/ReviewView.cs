@@ -137,8 +137,9 @@ internal sealed class ReviewView : Control {
 
     // Loads the first pending row below the selection, wrapping to the top of the shown list.
     internal void OpenNext() {
-        var rows = list.Items.Cast<ListViewItem>().Select(item => (ContactReview)item.Tag).ToList();
-        int start = list.Items.Cast<ListViewItem>().ToList().FindIndex(item => item.Selected) + 1;
+        var items = list.Items.Cast<ListViewItem>().ToList();
+        int start = items.FindIndex(item => item.Selected) + 1;
+        var rows = items.Select(item => (ContactReview)item.Tag).ToList();
         var pending = rows.Skip(start).Concat(rows.Take(start)).FirstOrDefault(row => row.Outcome == ReviewOutcome.Pending);
         if (pending == null) { Notify("No pending contacts in this range.", DesktopTheme.Muted); return; }
         SelectContact(pending.Key);
@@ -172,12 +173,7 @@ internal sealed class ReviewView : Control {
                 ProfileUrl = contact.ProfileUrl, ConnectedOn = OutreachSetup.Day(DateTime.Today),
                 ExportOrder = connections.Select(row => row.ExportOrder ?? -1).DefaultIfEmpty(-1).Max() + 1 };
             var updated = connections.Concat(new[] { added }).ToArray();
-            try { store.Save(ConnectionImport.StorageKey, updated); }
-            catch (Exception error) {
-                if (!IsFileError(error)) throw;
-                Notify("OutNet could not save the prospect. Check the local data folder and try again.", DesktopTheme.Red);
-                return false;
-            }
+            if (!Save(ConnectionImport.StorageKey, updated, "the prospect")) return false;
             connections = updated;
             RefreshRows();
         }
@@ -336,15 +332,19 @@ internal sealed class ReviewView : Control {
     }
 
     bool SaveBook(ReviewBook updated) {
-        try { store.Save(ReviewBook.StorageKey, updated); }
-        catch (Exception error) {
-            if (!IsFileError(error)) throw;
-            Notify("OutNet could not save the contact queue. Check the local data folder and try again.", DesktopTheme.Red);
-            return false;
-        }
+        if (!Save(ReviewBook.StorageKey, updated, "the contact queue")) return false;
         book = updated;
         RefreshRows();
         return true;
+    }
+
+    bool Save(string key, object value, string what) {
+        try { store.Save(key, value); return true; }
+        catch (Exception error) {
+            if (!IsFileError(error)) throw;
+            Notify("OutNet could not save " + what + ". Check the local data folder and try again.", DesktopTheme.Red);
+            return false;
+        }
     }
 
     // Runs a file job off the UI thread while the queue reports itself busy; done runs back on the UI thread.
