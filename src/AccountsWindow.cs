@@ -398,11 +398,30 @@ internal sealed partial class AccountsWindow : Form {
         return page == analysisPage ? currentReview == null ? "Select a contact or load the next pending review." : "Review the analysis, edit the draft, and record the outcome." : page == chatPage ? "Use your own account with the selected AI tool." : "Choose where to use the website.";
     }
     // Runs inside the caller's operation, so it starts none of its own; an empty list throws so a
-    // bad key is never saved.
+    // bad key is never saved, and a failed check puts the saved connection back in use.
     private async Task RefreshAiModels(AiProvider provider, string key, bool announce, System.Threading.CancellationToken token) {
-        ChatModel[] listed = await ProviderAnalysis.ListModels(provider, key, token);
-        if (listed.Length == 0) throw new InvalidOperationException(provider.Name + " returned no compatible text models.");
+        ChatModel[] listed;
+        try {
+            listed = await ProviderAnalysis.ListModels(provider, key, token);
+            if (listed.Length == 0) throw new InvalidOperationException(provider.Name + " returned no compatible text models.");
+        } catch (Exception) { ReadProviderConnection(); UpdateControls(); throw; }
         SetModels(listed, preferences.Model); UpdateControls();
         if (announce) SetFeedback(provider.Name + " models refreshed.", Muted);
+    }
+    // Offers the newest release the licence allows (feature releases need a paid Pro licence), then
+    // opens Settings; a feed that cannot be read is reported only when the user asked for the check.
+    private async Task CheckForUpdate(bool userTriggered) {
+        ReleaseFeed feed = null;
+        try { feed = await ReleaseUpdates.Check(); }
+        catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException || error is InvalidDataException) {
+            if (userTriggered) MessageBox.Show(this, "OutNet could not check for updates. Check your connection and try again.", "OutNet");
+        }
+        if (feed != null) {
+            Version feature = license.CheckUpdateAccess(true) ? ReleaseUpdates.NewerVersion(feed.Feature) : null;
+            Version bugFix = license.CheckUpdateAccess(false) ? ReleaseUpdates.NewerVersion(feed.BugFix) : null;
+            Version available = feature != null && (bugFix == null || feature > bugFix) ? feature : bugFix;
+            if (available != null) MessageBox.Show(this, "OutNet " + available + " is available. Download it from " + LicensePricing.Portal + ".", "OutNet");
+        }
+        await OpenSettings();
     }
 }

@@ -15,6 +15,7 @@ public sealed class LinkedInConnection
     public string ProfileUrl { get; set; }
     public int? ExportOrder { get; set; }
     public bool UsesDocumentOrder { get; set; }
+    public bool Prospect { get; set; } // Saved with Add prospect; an import keeps it unless it holds the same profile.
     internal string Name { get { return (FirstName + " " + LastName).Trim(); } }
 
     /// <summary>

@@ -346,7 +346,8 @@ internal sealed partial class AccountsWindow : Form
         layout.Controls.Add(brand, 0, 0); layout.Controls.Add(analysisNav, 0, 1);
         layout.Controls.Add(chatNav, 0, 2); layout.Controls.Add(linkedInNav, 0, 3);
         Button settings = NavigationButton("Settings"); SetNavigationStyle(settings, false);
-        settings.Click += SettingsButton_Click;
+        // Settings runs an update check first; the true argument marks it as user-triggered.
+        settings.Click += async delegate { await CheckForUpdate(true); };
         layout.Controls.Add(settings, 0, 5);
         Button helpButton = NavigationButton("Help"); SetNavigationStyle(helpButton, false);
         helpButton.Click += delegate { using (HelpDialog help = new HelpDialog()) help.ShowDialog(this); };

@@ -42,7 +42,7 @@ internal sealed class ReviewView : Control {
         menus = new[] {
             DesktopTheme.MenuButton("Import", Item("Import LinkedIn export or Word list…", async delegate { await ChooseImport(false); }),
                 Item("Watch Word file…", async delegate { await ChooseImport(true); }), new ToolStripSeparator(),
-                Item("LinkedIn export help", delegate { OAuth.OpenBrowser(ConnectionImport.ExportHelp); })),
+                Item("LinkedIn export help", delegate { OpenExportHelp(); })),
             DesktopTheme.MenuButton("Status", Item("Pending", delegate { SetStatus(ReviewOutcome.Pending); }),
                 Item("Process later", delegate { SetStatus(ReviewOutcome.Later); }), Item("Processed", delegate { SetStatus(ReviewOutcome.Processed); }),
                 Item("Skipped", delegate { SetStatus(ReviewOutcome.QueueSkipped); })),
@@ -167,10 +167,10 @@ internal sealed class ReviewView : Control {
 
     internal bool AddProspect(LinkedInConnection contact) {
         if (!Editable()) return false;
-        var existing = connections.FirstOrDefault(row => row.ProfileUrl != null && string.Equals(row.ProfileUrl, contact.ProfileUrl, StringComparison.OrdinalIgnoreCase));
+        var existing = connections.FirstOrDefault(row => SameProfile(row, contact.ProfileUrl));
         if (existing == null) {
             var added = new LinkedInConnection { FirstName = contact.FirstName, LastName = contact.LastName, Company = contact.Company, Position = contact.Position,
-                ProfileUrl = contact.ProfileUrl, ConnectedOn = OutreachSetup.Day(DateTime.Today),
+                ProfileUrl = contact.ProfileUrl, ConnectedOn = OutreachSetup.Day(DateTime.Today), Prospect = true,
                 ExportOrder = connections.Select(row => row.ExportOrder ?? -1).DefaultIfEmpty(-1).Max() + 1 };
             var updated = connections.Concat(new[] { added }).ToArray();
             if (!Save(ConnectionImport.StorageKey, updated, "the prospect")) return false;
@@ -178,9 +178,13 @@ internal sealed class ReviewView : Control {
             RefreshRows();
         }
         Notify((existing ?? contact).Name + (existing == null ? " added to the contact queue." : " is already in the contact queue."), DesktopTheme.Muted);
-        var row = AllRows(book).FirstOrDefault(entry => entry.Contact.ProfileUrl != null && string.Equals(entry.Contact.ProfileUrl, contact.ProfileUrl, StringComparison.OrdinalIgnoreCase));
+        var row = AllRows(book).FirstOrDefault(entry => SameProfile(entry.Contact, contact.ProfileUrl));
         if (row != null) SelectContact(row.Key);
         return true;
+    }
+
+    static bool SameProfile(LinkedInConnection row, string profileUrl) {
+        return row.ProfileUrl != null && string.Equals(row.ProfileUrl, profileUrl, StringComparison.OrdinalIgnoreCase);
     }
 
     internal void ChooseWordFolder() {
@@ -365,6 +369,11 @@ internal sealed class ReviewView : Control {
         }
     }
 
+    void OpenExportHelp() {
+        try { OAuth.OpenBrowser(ConnectionImport.ExportHelp); }
+        catch (System.ComponentModel.Win32Exception) { Notify("Windows could not open your default browser. Open " + ConnectionImport.ExportHelp + " in a browser.", DesktopTheme.Red); }
+    }
+
     async Task ChooseImport(bool watchFile) {
         string path;
         using (var dialog = new OpenFileDialog { Title = watchFile ? "Watch a Word contact list" : "Import contacts",
@@ -375,21 +384,24 @@ internal sealed class ReviewView : Control {
         await Import(path, watchFile);
     }
 
-    // Replaces the imported connections; a watched Word file is imported again whenever it changes.
+    // Replaces the imported connections, keeping saved prospects the import lacks; a watched Word file
+    // is imported again whenever it changes.
     async Task<bool> Import(string path, bool watchFile) {
         if (!Editable()) return false;
         LinkedInConnection[] imported = null;
+        var prospects = connections.Where(row => row.Prospect).ToArray();
         string stamp = null;
         return await RunQueued(() => {
             stamp = Stamp(path);
-            imported = ConnectionImport.Read(path);
+            var read = ConnectionImport.Read(path);
+            imported = read.Concat(prospects.Where(prospect => !read.Any(row => SameProfile(row, prospect.ProfileUrl)))).ToArray();
             store.Save(ConnectionImport.StorageKey, imported);
         }, () => {
             connections = imported;
             watch = watchFile ? new WordWatch { Path = path, ImportedStamp = stamp } : null;
             if (watch == null) watchTimer.Stop(); else watchTimer.Start();
             RefreshRows();
-            Notify("Imported " + imported.Length + " contacts from " + Path.GetFileName(path) + (watchFile ? ". OutNet imports it again when it changes." : "."), DesktopTheme.Muted);
+            Notify("Imported " + imported.Count(row => !row.Prospect) + " contacts from " + Path.GetFileName(path) + (watchFile ? ". OutNet imports it again when it changes." : "."), DesktopTheme.Muted);
         }, "OutNet could not import " + Path.GetFileName(path) + ". Close it in other programs and try again.");
     }
 
@@ -414,7 +426,7 @@ internal sealed class ReviewView : Control {
         var rows = list.Items.Cast<ListViewItem>().Where(item => item.Checked).Select(item => (ContactReview)item.Tag).ToArray();
         if (rows.Length == 0) { Notify("Check the contacts to update first.", DesktopTheme.Muted); return; }
         if (Editable() && SaveBook(book.WithQueueOutcome(rows, outcome)))
-            Notify(rows.Length + " contacts set to " + ReviewBook.OutcomeLabel(outcome) + ".", DesktopTheme.Muted);
+            Notify((rows.Length == 1 ? rows[0].Contact.Name : rows.Length + " contacts") + " set to " + ReviewBook.OutcomeLabel(outcome) + ".", DesktopTheme.Muted);
     }
 
     void ShowReport() {
