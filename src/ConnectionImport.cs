@@ -47,16 +47,16 @@ static class ConnectionImport
     {
         // The second argument makes the UTF-8 decoder throw on invalid bytes, which surfaces as
         // DecoderFallbackException below.
-        using (var csv = new TextFieldParser(
-            stream, new UTF8Encoding(false, true), true) {
-            TextFieldType = FieldType.Delimited,
-            HasFieldsEnclosedInQuotes = true,
-            TrimWhiteSpace = true
-        })
+        try
         {
-            csv.SetDelimiters(",");
-            try
+            using (var csv = new TextFieldParser(
+                stream, new UTF8Encoding(false, true), true) {
+                TextFieldType = FieldType.Delimited,
+                HasFieldsEnclosedInQuotes = true,
+                TrimWhiteSpace = true
+            })
             {
+                csv.SetDelimiters(",");
                 var header = ReadHeader(csv);
                 var rows = new List<LinkedInConnection>();
                 var seen = new HashSet<string>(
@@ -105,16 +105,16 @@ static class ConnectionImport
                         StringComparer.CurrentCultureIgnoreCase)
                     .ToArray();
             }
-            catch (MalformedLineException error)
-            {
-                throw InvalidRow(error.LineNumber);
-            }
-            catch (DecoderFallbackException)
-            {
-                throw new InvalidDataException(
-                    "The CSV text could not be read. Try the original " +
-                    "Connections.csv from LinkedIn.");
-            }
+        }
+        catch (MalformedLineException error)
+        {
+            throw InvalidRow(error.LineNumber);
+        }
+        catch (DecoderFallbackException)
+        {
+            throw new InvalidDataException(
+                "The CSV text could not be read. Try the original " +
+                "Connections.csv from LinkedIn.");
         }
     }
 

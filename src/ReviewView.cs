@@ -371,7 +371,7 @@ internal sealed class ReviewView : Control {
 
     void OpenExportHelp() {
         try { OAuth.OpenBrowser(ConnectionImport.ExportHelp); }
-        catch (System.ComponentModel.Win32Exception) { Notify("Windows could not open your default browser. Open " + ConnectionImport.ExportHelp + " in a browser.", DesktopTheme.Red); }
+        catch (System.ComponentModel.Win32Exception) { Notify("Windows could not open your default browser.", DesktopTheme.Red); }
     }
 
     async Task ChooseImport(bool watchFile) {
