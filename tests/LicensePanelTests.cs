@@ -6,12 +6,7 @@ using Xunit;
 // Outside the window, so its one-second licence timer cannot stand in for licenseChanged.
 public class LicensePanelTests
 {
-    static T[] All<T>(Control root) where T : Control
-    {
-        return root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All<Control>(child))).OfType<T>().ToArray();
-    }
-
-    static void Click(Control panel, string text) { All<Button>(panel).Single(button => button.Text == text).PerformClick(); }
+    static void Click(Control panel, string text) { Private.All<Button>(panel).Single(button => button.Text == text).PerformClick(); }
 
     [Fact]
     public void ActivateKeyUnlocksAndCallsLicenseChanged()
@@ -23,7 +18,7 @@ public class LicensePanelTests
             int changed = 0;
             using (LicensePanel panel = new LicensePanel(license, delegate { changed++; }, null))
             {
-                All<TextBox>(panel).Single().Text = keys.Key();
+                Private.All<TextBox>(panel).Single().Text = keys.Key();
                 Click(panel, "Activate key");
                 string message;
                 Assert.True(license.CheckAccess(out message));
@@ -42,9 +37,9 @@ public class LicensePanelTests
             int changed = 0;
             using (LicensePanel panel = new LicensePanel(license, delegate { changed++; }, null))
             {
-                All<TextBox>(panel).Single().Text = keys.Key().Substring(10);
+                Private.All<TextBox>(panel).Single().Text = keys.Key().Substring(10);
                 Click(panel, "Activate key");
-                Assert.Contains(All<Label>(panel), label => label.Text == "This is not a valid OutNet product key.");
+                Assert.Contains(Private.All<Label>(panel), label => label.Text == "This is not a valid OutNet product key.");
                 string message;
                 Assert.False(license.CheckAccess(out message));
                 Assert.Equal(0, changed);
@@ -59,10 +54,10 @@ public class LicensePanelTests
         using (LicensePanel panel = new LicensePanel(new TestLicense().Create(data.Directory), delegate { }, null))
         {
             LicenseTerm chosen = LicenseTerm.Offered.Single(term => term.Code == "P01");
-            All<ComboBox>(panel).Single().SelectedItem = chosen;
+            Private.All<ComboBox>(panel).Single().SelectedItem = chosen;
             string device;
             LicenseTerm read;
-            Assert.True(LicenseTerm.TryReadRequest(All<Label>(panel).Single(label => label.Text.StartsWith("Request code: ")).Text, out device, out read));
+            Assert.True(LicenseTerm.TryReadRequest(Private.All<Label>(panel).Single(label => label.Text.StartsWith("Request code: ")).Text, out device, out read));
             Assert.Equal(TestLicense.Device, device);
             Assert.Same(chosen, read);
         }

@@ -104,7 +104,7 @@ public class ReviewViewTests
     }
 
     [Fact]
-    public void AddProspectPutsTheProfileInTheQueueOnce()
+    public void AddProspectPutsTheProfileInTheQueueOnceAndAnImportKeepsItUnlessItHoldsTheProfile()
     {
         using (TestData data = new TestData())
         using (ReviewView view = View(data))
@@ -113,9 +113,24 @@ public class ReviewViewTests
             LinkedInConnection prospect = new LinkedInConnection { FirstName = "Gus", LastName = "Hale", ProfileUrl = "https://www.linkedin.com/in/gus" };
             Assert.True(view.AddProspect(prospect));
             Assert.True(view.AddProspect(prospect));
-            Assert.Equal("Gus Hale Pending", Rows(view).Last());
+            Assert.True(view.AddProspect(new LinkedInConnection { FirstName = "Ida", LastName = "Moe", ProfileUrl = "https://www.linkedin.com/in/ida" }));
+            Assert.Equal("Gus Hale Pending", Rows(view)[3]);
             Assert.Equal(DateTime.Today, Row(view, "gus").ConnectedDate);
-            Assert.Equal(4, new LocalAccounts(data.Directory).Read<LinkedInConnection[]>(ConnectionImport.StorageKey).Length);
+            Func<int> stored = () => new LocalAccounts(data.Directory).Read<LinkedInConnection[]>(ConnectionImport.StorageKey).Length;
+            Assert.Equal(5, stored());
+
+            // The same export again keeps both prospects; an export holding Gus's profile takes his row.
+            Assert.True(Import(view, WriteCsv(data)));
+            Assert.Equal("Imported 3 contacts from Connections.csv.", Status(view));
+            Assert.Equal(new[] { "Gus Hale Pending", "Ida Moe Pending" }, Rows(view).Skip(3));
+            Assert.True(Import(view, WriteCsv(data, Csv + "Gus,Hale,https://www.linkedin.com/in/gus/,,Delta,COO,04 May 2024\n")));
+            Assert.Equal(new[] { "Gus Hale Pending", "Ida Moe Pending" }, Rows(view).Skip(3));
+            Assert.Equal("Delta", Row(view, "gus").Contact.Company);
+            Assert.Equal(5, stored());
+
+            Private.Field<ListView>(view, "list").Items[4].Checked = true;
+            Private.Call(view, "SetStatus", ReviewOutcome.Processed);
+            Assert.Equal("Ida Moe set to Processed.", Status(view));
         }
     }
 
@@ -212,6 +227,9 @@ public class ReviewViewTests
             Assert.False(Import(view, zip));
             Assert.Equal("Choose a LinkedIn archive containing a single Connections.csv, or import that CSV directly.", Status(view));
             Assert.Equal(3, Rows(view).Length);
+            // No browser can open here: the export help says so on the status line.
+            Private.Field<Button[]>(view, "menus")[0].ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "LinkedIn export help").PerformClick();
+            Assert.Equal("Windows could not open your default browser.", Status(view));
 
             ContactReview ann = view.OldestPending();
             Assert.False(view.Record(ann, ReviewOutcome.Sent, null, " ", null, DateTime.Today, null));

@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 
 // Shared by the tests: a temporary data folder, and a licence signed by the test's own key pair
 // for the test's own device code and clock. The program's embedded keys are never matched.
@@ -66,5 +73,32 @@ internal static class Private
     {
         try { return target.GetType().GetMethod(name, Any, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(target, args); }
         catch (TargetInvocationException error) { throw error.InnerException; }
+    }
+    // Every control below root, depth first.
+    internal static T[] All<T>(Control root) where T : Control
+    {
+        return root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All<Control>(child))).OfType<T>().ToArray();
+    }
+}
+
+// Answers every request with the test's own body, as the host would, and keeps the addresses asked.
+internal sealed class TestReply : HttpMessageHandler
+{
+    internal string Body;
+    internal readonly List<string> Asked = new List<string>();
+    internal TestReply(string body) { Body = body; }
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        Asked.Add(request.RequestUri.ToString());
+        return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Body) });
+    }
+    // Runs the call with the type's static HttpClient field answered by this reply, then puts the client back.
+    internal T Serve<T>(Type type, string field, Func<T> call)
+    {
+        FieldInfo client = type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic);
+        object saved = client.GetValue(null);
+        client.SetValue(null, new HttpClient(this));
+        try { return call(); }
+        finally { client.SetValue(null, saved); }
     }
 }
