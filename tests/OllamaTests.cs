@@ -17,9 +17,7 @@ public class OllamaTests
     // The window past its licence: on AI tools, choose "Ollama (local)" and "Load local models", then back to Outreach.
     static AccountsWindow Window(TestData data)
     {
-        AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory));
-        window.Show();
-        Assert.True(StartTests.Until(() => Field<Control>(window, "shell").Visible));
+        AccountsWindow window = TestQueue.Window(data);
         Field<Button>(window, "chatNav").PerformClick();
         Field<ComboBox>(window, "providerPicker").SelectedItem = AiProvider.Find("ollama");
         Idle(window);

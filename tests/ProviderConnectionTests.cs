@@ -11,11 +11,9 @@ public class ProviderConnectionTests
     public void AFailedKeyCheckLeavesTheSavedConnectionInUseAndOutreachAsBefore()
     {
         using (TestData data = new TestData())
-        using (AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory)))
+        using (AccountsWindow window = TestQueue.Window(data))
         using (Timer timer = new Timer { Interval = 50 })
         {
-            window.Show();
-            Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
             Private.Field<Button>(window, "chatNav").PerformClick();
             Private.Field<ComboBox>(window, "providerPicker").SelectedItem = AiProvider.Find("openai");
             Button run = Private.Field<Button>(window, "run");

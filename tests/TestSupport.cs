@@ -52,6 +52,15 @@ internal sealed class TestLicense
 
 internal static class TestQueue
 {
+    // The window shown past its licence check with the tests' own licence, its workspace open.
+    internal static AccountsWindow Window(TestData data)
+    {
+        AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory));
+        window.Show();
+        Xunit.Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
+        return window;
+    }
+
     // Imports a one-contact LinkedIn export into the window's queue and loads it, as "Next pending" does.
     internal static void LoadContact(AccountsWindow window, TestData data, string csvRow)
     {

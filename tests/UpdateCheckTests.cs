@@ -40,7 +40,7 @@ public class UpdateCheckTests
     {
         string message = null;
         bool settingsOpened = false;
-        using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
+        using (Timer timer = new Timer { Interval = 50 })
         {
             timer.Tick += delegate
             {
@@ -59,10 +59,8 @@ public class UpdateCheckTests
     public void SettingsOffersTheNewestAllowedReleaseOrSaysTheFeedFailedThenOpensSettings()
     {
         using (TestData data = new TestData())
-        using (AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory)))
+        using (AccountsWindow window = TestQueue.Window(data))
         {
-            window.Show();
-            Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
             // The release host cannot be reached from here.
             Assert.Equal("OutNet could not check for updates. Check your connection and try again.", ClickSettings(window));
             TestReply feed = new TestReply("{\"BugFix\":\"2.2.41\",\"Feature\":\"2.2.40\"}");

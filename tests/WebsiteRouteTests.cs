@@ -14,9 +14,7 @@ public class WebsiteRouteTests
     // A licensed window with Ann Lee loaded from the queue, as "Next pending" loads her.
     static AccountsWindow Loaded(TestData data)
     {
-        AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory));
-        window.Show();
-        Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
+        AccountsWindow window = TestQueue.Window(data);
         TestQueue.LoadContact(window, data, "Ann,Lee,https://www.linkedin.com/in/ann,,Beta,CEO,01 May 2024");
         Assert.True(StartTests.Until(() => Text(window, "feedback") == "Select Copy prompt & open AI to use web chat."));
         return window;

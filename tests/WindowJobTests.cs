@@ -10,14 +10,6 @@ using Xunit;
 // Jobs of the main window that are reached through its menus, sidebar and AI tools page.
 public class WindowJobTests
 {
-    static AccountsWindow Open(TestData data)
-    {
-        AccountsWindow window = new AccountsWindow(data.Directory, new TestLicense().Licensed(data.Directory));
-        window.Show();
-        Assert.True(StartTests.Until(() => Private.Field<Control>(window, "shell").Visible));
-        return window;
-    }
-
     static string Text(object owner, string control) { return Private.Field<Control>(owner, control).Text; }
 
     static Button Button(Control root, string text) { return Private.All<Button>(root).First(button => button.Text == text); }
@@ -67,7 +59,7 @@ public class WindowJobTests
     public void ASavedProjectSetsTheContactsPromptAndRulesAndAPastedAnalysisShowsInItsHistory()
     {
         using (TestData data = new TestData())
-        using (AccountsWindow window = Open(data))
+        using (AccountsWindow window = TestQueue.Window(data))
         {
             TestQueue.LoadContact(window, data, "Ann,Lee,https://www.linkedin.com/in/ann,,Beta,CEO,01 May 2024");
             Assert.True(StartTests.Until(() => Text(window, "pageTitle") == "Ann Lee"));
@@ -113,7 +105,7 @@ public class WindowJobTests
     public void HelpShowsTheSalesGuideSectionsAsTabsAndAboutShowsTheLegalNoticeAndTheWebView2Licence()
     {
         using (TestData data = new TestData())
-        using (AccountsWindow window = Open(data))
+        using (AccountsWindow window = TestQueue.Window(data))
         {
             // The guide's sections start with lines "=== Title"; each becomes a tab holding the text below it.
             string[] sections = Regex.Split(Resource("OutNet.SalesGuide").Replace("\r\n", "\n"), @"^=== ", RegexOptions.Multiline).Where(s => s.Length > 0).ToArray();
@@ -144,7 +136,7 @@ public class WindowJobTests
     public void AiToolsShowsEachProvidersPageAndButtonsOffersOpenInBrowserAndFindPeopleNeedsKeywords()
     {
         using (TestData data = new TestData())
-        using (AccountsWindow window = Open(data))
+        using (AccountsWindow window = TestQueue.Window(data))
         {
             Private.Field<Button>(window, "chatNav").PerformClick();
             ComboBox picker = Private.Field<ComboBox>(window, "providerPicker");
