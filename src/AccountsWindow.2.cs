@@ -217,7 +217,7 @@ internal sealed partial class AccountsWindow : Form {
         if (operation != null || account == null || !OAuth.HasRefreshToken(account) || !CanRenew || OAuth.Now < account.EarliestRefreshAt) return;
         operation = new CancellationTokenSource(); UpdateControls();
         try { await RenewSession(operation.Token); if (!closing) SetFeedback("ChatGPT was renewed automatically.", Muted); }
-        catch (Exception error) { if (!IsOperationError(error)) throw; if (!closing) SetFeedback(error is OperationCanceledException ? "Automatic renewal was cancelled." : "Automatic renewal failed.", Red); }
+        catch (Exception error) { if (!IsOperationError(error) && !(error is OperationCanceledException || error is SignInException || error is HttpRequestException)) throw; if (!closing) SetFeedback(error is OperationCanceledException ? "Automatic renewal was cancelled." : "Automatic renewal failed.", Red); }
         finally { operation.Dispose(); operation = null; if (!closing) UpdateControls(); }
     }
 

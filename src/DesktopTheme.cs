@@ -60,7 +60,7 @@ internal sealed class AppearancePalette
     {
         // The checks run in a fixed order and the first equal field wins. If two fields of the
         // outgoing palette hold the same colour, the control takes the earlier field's
-        // counterpart. ButtonText and AccentText are never matched.
+        // counterpart. ButtonText is never matched.
         if (value == Canvas) return next.Canvas;
         if (value == Surface) return next.Surface;
         if (value == Paper) return next.Paper;
@@ -77,6 +77,7 @@ internal sealed class AppearancePalette
         if (value == Ink) return next.Ink;
         if (value == Muted) return next.Muted;
         if (value == Danger) return next.Danger;
+        if (value == AccentText) return next.AccentText;
         return value; // explicit overrides (white paper cards, selected-text color, custom swatches)
     }
 }

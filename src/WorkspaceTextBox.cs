@@ -37,7 +37,7 @@ sealed class WorkspaceTextBox : TextBox
     {
         value = value ?? "";
         // Skipped when the same source and display are already shown, preserving caret and scroll.
-        if (value == Source && (display == null || display == Text)) return;
+        if (value == Source && (display ?? AnalysisReader.PlainAnalysis(value)) == Text) return;
         int start = keepPosition ? SelectionStart : 0;
         int length = keepPosition ? SelectionLength : 0;
         Text = display == null ? AnalysisReader.PlainAnalysis(value) :

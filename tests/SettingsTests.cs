@@ -45,6 +45,11 @@ public class SettingsTests
                 AppPreferences saved = AppPreferences.Load(new LocalAccounts(data.Directory));
                 Assert.Equal("midnight", saved.Theme);
                 Assert.Equal("high", saved.Effort);
+
+                // Text in the dark theme's accent colour takes the light theme's accent when the theme changes back.
+                Private.Call(window, "SetFeedback", "Analysis delivered.", midnight.AccentText);
+                DesktopTheme.Apply(DesktopTheme.Palettes[0], window);
+                Assert.Equal(DesktopTheme.Palettes[0].AccentText, Private.Field<Control>(window, "feedback").ForeColor);
             }
             finally { DesktopTheme.Apply(DesktopTheme.Palettes[0]); }
         }

@@ -74,6 +74,12 @@ public class WebsiteRouteTests
             Assert.Equal("Ann runs Beta.", Private.Field<WorkspaceTextBox>(window, "evidence").Source);
             Assert.Equal("Good fit.", Text(window, "assessmentEditor"));
             Assert.Equal("Hi Ann", Text(window, "draft"));
+
+            // The analysis as typed, Markdown and all, is shown plainly once the same analysis is imported.
+            Private.Field<Control>(window, "evidence").Text = "Ann runs **Beta**.";
+            Clipboard.SetText(Reply.Replace("Ann runs Beta.", "Ann runs **Beta**."));
+            Run(window, "ImportWebsiteResult");
+            Assert.Equal("Ann runs Beta.", Text(window, "evidence"));
         }
     }
 
