@@ -2,7 +2,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-// The panel is built as the window builds it (Program.2.cs): licence, licenseChanged, openChatGpt.
+// The panel is built as the window builds it (AccountsWindow.Startup.cs): licence, licenseChanged, openChatGpt.
 // Outside the window, so its one-second licence timer cannot stand in for licenseChanged.
 public class LicensePanelTests
 {
