@@ -69,11 +69,10 @@ sealed partial class AccountsWindow : Form
             MessageBox.Show(this, "The clipboard is busy. Try importing the response again.", "OutNet");
             return;
         }
-        var tag = text;
         // The clipboard is read as a research answer only when the pending browser research turn
         // is the same object as the current analysis turn.
         var researchAnswer = browserResearch != null && ReferenceEquals(browserResearch, currentAnalysisTurn);
-        var result = WebsiteAiResult.Parse(tag, researchAnswer);
+        var result = WebsiteAiResult.Parse(text, researchAnswer);
         // A null parse with blank text means nothing usable was copied; non-blank text that does
         // not parse is still offered as research.
         if (result != null) ApplyWebsiteResult(result.Draft, result.Analysis, result.Assessment, true, null);

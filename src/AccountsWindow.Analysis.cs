@@ -148,8 +148,7 @@ internal sealed partial class AccountsWindow : Form {
         }
         if (!CanAnalyze && !CanRenew) return Task.FromResult(0);
         return RunOperation("Loading models available through your ChatGPT plan…", TimeSpan.FromSeconds(50), async token => {
-            var loaded = await UsePremiumClient((session, sessionToken) => AnalysisClient.ListModels(session, sessionToken), token);
-            var available = loaded;
+            var available = await UsePremiumClient((session, sessionToken) => AnalysisClient.ListModels(session, sessionToken), token);
             if (available.Length == 0) throw new InvalidOperationException("This plan did not return compatible analysis models.");
             // The model with medium effort is preferred; without one, the default visible slug is
             // used.
@@ -305,7 +304,7 @@ internal sealed partial class AccountsWindow : Form {
         // All editors are read-only while an operation runs, so the input captured for a request
         // cannot change under it.
         notes.ReadOnly = assessmentEditor.ReadOnly = evidence.ReadOnly = draft.ReadOnly = !idle;
-        copy.Enabled = idle && draft.TextLength > 0; copyToChat.Enabled = !provider.IsLocal && idle && pendingSend == null && notes.Text.Trim().Length > 0; pasteResearch.Enabled = idle && pendingSend == null; generateFromResearch.Enabled = pasteResearch.Enabled && !string.IsNullOrWhiteSpace(evidence.Source); pasteResult.Enabled = pasteWebsiteResult.Enabled = importWebsiteResult.Enabled = idle && pendingSend == null;
+        copy.Enabled = idle && draft.TextLength > 0; copyToChat.Enabled = !provider.IsLocal && idle && pendingSend == null && notes.Text.Trim().Length > 0; pasteResearch.Enabled = idle && pendingSend == null; generateFromResearch.Enabled = pasteResearch.Enabled && !string.IsNullOrWhiteSpace(evidence.Source); importCopiedResult.Enabled = pasteWebsiteResult.Enabled = importWebsiteResult.Enabled = idle && pendingSend == null;
         history.Enabled = idle; UpdateGuidedControls(idle);
         if (!provider.BuiltIn) {
             accountText.ForeColor = Muted;

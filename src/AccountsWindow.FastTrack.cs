@@ -76,7 +76,7 @@ internal sealed partial class AccountsWindow : Form
     {
         using (SalesInputDialog dialog=new SalesInputDialog("Find people on LinkedIn", "Enter a name, job title, or industry. Use LinkedIn's filters to narrow results by location or company.", new[] { "Keywords" }))
         {
-            dialog.ValidateInput=delegate { return string.IsNullOrWhiteSpace(dialog.Value(0))?"Enter keywords to search.":(string)null; };
+            dialog.ValidateInput=delegate { return string.IsNullOrWhiteSpace(dialog.Value(0))?"Enter keywords to search.":null; };
             if (dialog.ShowDialog(this)==DialogResult.OK && CheckLicenseAccess()) { SelectPage(linkedInPage); await linkedInSite.OpenPeopleSearch(dialog.Value(0)); }
         }
     }
@@ -89,7 +89,7 @@ internal sealed partial class AccountsWindow : Form
     {
         await ChangeProvider(outreachProviderPicker);
     }
-    private async void ImportCopiedProfile()
+    private async void ImportCopiedResult()
     {
         await ImportWebsiteResult();
     }
@@ -104,7 +104,7 @@ internal sealed partial class AccountsWindow : Form
         await ConfigureWebResearch();
     }
 
-    private async void OpenInstructionFile()
+    private async void OpenApiConnection()
     {
         await ConnectSelectedProvider();
     }

@@ -363,7 +363,7 @@ sealed partial class AccountsWindow : Form {
 		}
 		var actions = Flow(new Control[] {
 			providerPicker, connectProvider, openProvider, providerConnection,
-			openGeminiChat, webResearchConnection, pasteResult
+			openGeminiChat, webResearchConnection, importCopiedResult
 		});
 		actions.WrapContents = true;
 		connection.Controls.Add(actions, 0, 0);
@@ -390,8 +390,8 @@ sealed partial class AccountsWindow : Form {
 		openGeminiChat.Click += delegate {
 			OpenBrowserChat(ActiveProvider);
 		};
-		pasteResult.Click += async delegate {
-			ImportCopiedProfile();
+		importCopiedResult.Click += async delegate {
+			ImportCopiedResult();
 		};
 		providerConnection.Click += async delegate {
 			await ConnectSelectedProvider();

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
-using WebForm = System.Windows.Forms.Form;
 
 using HorizontalAlignment = System.Windows.Forms.HorizontalAlignment;
 

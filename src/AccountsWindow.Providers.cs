@@ -276,7 +276,7 @@ internal sealed partial class AccountsWindow : Form {
             workspaceDirty = false;
         } finally { loadingWorkspace = false; }
     }
-    async void FindPeopleOnShow() {
+    async void FindPeopleFromMenu() {
         await FindPeople();
     }
     void OnOutreachChanged() { UpdateControls(); }
@@ -286,7 +286,7 @@ internal sealed partial class AccountsWindow : Form {
         UpdateLicenseAccess();
         if (lockedPanel != null) licenseTimer.Start();
     }
-    async void OnSelectionChanged(object sender, EventArgs e) {
+    async void OnExpiryTick(object sender, EventArgs e) {
         if (replyHandoff != null && DateTime.UtcNow >= replyHandoff.ExpiresUtc) ClearReplyHandoff();
         if (!CheckLicenseAccess()) return;
         UpdateControls();

@@ -19,7 +19,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Microsoft.VisualBasic;
 
 internal sealed partial class AccountsWindow : Form {
-    private async void ClearHistory() {
+    private async void ShowHistory() {
         await ShowAnalysisHistory();
     }
     private async Task OpenSelectedPage() {
@@ -89,7 +89,7 @@ internal sealed partial class AccountsWindow : Form {
         if (!SelectAiProvider(AiProvider.Find("chatgpt"))) return;
         // Taken before any page switch so the follow-up uses the project active when it was
         // started.
-        var reviewForFollowUp = ActiveProject;
+        var project = ActiveProject;
         string prompt = CurrentWebsitePrompt();
         // An empty prompt skips copying and only opens a fresh chat.
         if (prompt.Length > 0 && !CopyWebsitePrompt(prompt)) return;
@@ -97,7 +97,7 @@ internal sealed partial class AccountsWindow : Form {
         if (!UsesAiBrowser(ActiveProvider)) RevealEmbeddedChat(chatSite);
         if (prompt.Length > 0) SetWebsitePromptStatus();
         else pageDetail.Text = "Start a chat here to save it in your ChatGPT account.";
-        string url = reviewForFollowUp == null ? null : reviewForFollowUp.Url;
+        string url = project == null ? null : project.Url;
         if (UsesAiBrowser(ActiveProvider)) OpenProviderInBrowser(ActiveProvider, url);
         else await chatSite.OpenChatStart(url);
     }

@@ -130,7 +130,7 @@ internal sealed partial class AccountsWindow : Form
     private readonly Button connectProvider = DesktopTheme.Button("Connect to ChatGPT", true);
     private readonly Button openProvider = DesktopTheme.Button("Open website", false);
     private readonly Button openGeminiChat = DesktopTheme.Button("Open Gemini chat", false);
-    private readonly Button pasteResult = DesktopTheme.Button("Import copied response", false);
+    private readonly Button importCopiedResult = DesktopTheme.Button("Import copied response", false);
     private readonly ToolStripMenuItem importWebsiteResult =
         new ToolStripMenuItem("Import copied response");
     private readonly ToolStripMenuItem pasteResearch = new ToolStripMenuItem("Paste analysis only…");
@@ -180,7 +180,7 @@ internal sealed partial class AccountsWindow : Form
         chatPage.Controls.Add(BuildAiPage());
         linkedInPage.Controls.Add(BuildLinkedInPage());
         reviewView = new ReviewView(store, StartReviewAnalysis, OpenLinkedInProfile,
-            FindPeopleOnShow, AddProspect, delegate { return CheckLicenseAccess(); },
+            FindPeopleFromMenu, AddProspect, delegate { return CheckLicenseAccess(); },
             delegate { return license.CheckProAccess(); });
         reviewView.AvailabilityChanged += delegate { UpdateControls(); };
         analysisPage.Controls.Add(BuildOutreachWorkspace());
@@ -207,7 +207,7 @@ internal sealed partial class AccountsWindow : Form
         LoadProjects();
         // Every 15 seconds the timer keeps account access alive; it starts regardless of licence
         // state.
-        expiry.Tick += OnSelectionChanged;
+        expiry.Tick += OnExpiryTick;
         expiry.Start();
     }
 
