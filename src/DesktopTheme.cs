@@ -126,7 +126,7 @@ internal static class DesktopTheme
     internal static Color Border { get { return Current.Border; } }
     internal static Color Sidebar { get { return Current.Sidebar; } }
     internal static Color Selected { get { return Current.Selected; } }
-    internal static Color Teal { get { return Current.Primary; } }
+    internal static Color Primary { get { return Current.Primary; } }
     internal static Color Red { get { return Current.Danger; } }
 
     /// <summary>
@@ -165,17 +165,17 @@ internal static class DesktopTheme
         // Fonts are cached per family and size, for example "Inter|12". Each entry is built once
         // and shared, so callers must not dispose the fonts they get back.
         var key = family + "|" + size;
-        Font[] pair;
-        if (!ReadingFonts.TryGetValue(key, out pair))
+        Font[] fonts;
+        if (!ReadingFonts.TryGetValue(key, out fonts))
         {
             // The heading is two points larger than the body. For example, a 12-point reading size
             // gives a 14-point bold heading.
-            pair = new[] { new Font(family, size), new Font(family, size, FontStyle.Bold), new Font(family, size + 2, FontStyle.Bold) };
-            ReadingFonts.Add(key, pair);
+            fonts = new[] { new Font(family, size), new Font(family, size, FontStyle.Bold), new Font(family, size + 2, FontStyle.Bold) };
+            ReadingFonts.Add(key, fonts);
         }
-        Reading = pair[0];
-        ReadingStrong = pair[1];
-        ReadingHeading = pair[2];
+        Reading = fonts[0];
+        ReadingStrong = fonts[1];
+        ReadingHeading = fonts[2];
     }
 
     private static string FindFamily()
@@ -257,10 +257,10 @@ internal static class DesktopTheme
             FlatStyle = FlatStyle.Flat,
             Font = Strong,
             UseVisualStyleBackColor = false,
-            BackColor = primary ? Teal : Surface,
+            BackColor = primary ? Primary : Surface,
             ForeColor = primary ? Current.ButtonText : Ink
         };
-        button.FlatAppearance.BorderColor = primary ? Teal : Border;
+        button.FlatAppearance.BorderColor = primary ? Primary : Border;
         button.FlatAppearance.MouseOverBackColor = primary ? Current.Hover : Canvas;
         // Only primary buttons switch colours on Enabled changes. Secondary buttons rely on
         // RoundedButton's own disabled painting.
@@ -268,7 +268,7 @@ internal static class DesktopTheme
             button.EnabledChanged += (_, __) =>
             {
                 // Disabled must still look like a button, just unmistakably inert
-                button.BackColor = button.Enabled ? Teal : Current.Selection;
+                button.BackColor = button.Enabled ? Primary : Current.Selection;
                 // The border follows the fill, so a disabled primary button shows no separate
                 // outline colour.
                 button.FlatAppearance.BorderColor = button.BackColor;
@@ -401,10 +401,10 @@ internal static class DesktopTheme
             // When AutoSize is off, the caller's size is kept unchanged.
             var preferred = base.GetPreferredSize(proposedSize);
             if (!AutoSize) return preferred;
-            var text = TextRenderer.MeasureText(Text, Font, Size.Empty,
+            var textSize = TextRenderer.MeasureText(Text, Font, Size.Empty,
                 TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
             // The complete label is required; Padding can never shorten button text
-            return new Size(Math.Max(preferred.Width, text.Width + Padding.Horizontal + 6), preferred.Height);
+            return new Size(Math.Max(preferred.Width, textSize.Width + Padding.Horizontal + 6), preferred.Height);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -235,5 +235,5 @@ internal sealed class WebsiteAiResult {
     /// A section that is empty or repeated makes the whole parse fail instead of keeping one of the
     /// copies.
     /// </summary>
-    static bool SaveSection(Dictionary<string,string> sections, string name, string value) { string knowledge = value.Trim(); if (knowledge.Length == 0 || sections.ContainsKey(name)) return false; sections.Add(name, knowledge); return true; }
+    static bool SaveSection(Dictionary<string,string> sections, string name, string value) { string trimmed = value.Trim(); if (trimmed.Length == 0 || sections.ContainsKey(name)) return false; sections.Add(name, trimmed); return true; }
 }

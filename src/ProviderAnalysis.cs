@@ -187,7 +187,7 @@ internal static class ProviderAnalysis {
 				if (status == 429) throw new SignInException(provider.Id == "openai" ? "OpenAI reached an API limit. Check your linked organization's API credit balance and usage limits." : provider.Name + " reached an API quota or rate limit.");
 				// The search-specific message applies only to dictionary bodies that carry
 				// "tools". The Gemini body never matches.
-				if (status == 400 && body is System.Collections.Generic.Dictionary<string, object> request400 && request400.ContainsKey("tools")) throw new SignInException(provider.Name + " rejected the search request. Check tool access, choose another model, or turn off web search.");
+				if (status == 400 && body is System.Collections.Generic.Dictionary<string, object> requestBody && requestBody.ContainsKey("tools")) throw new SignInException(provider.Name + " rejected the search request. Check tool access, choose another model, or turn off web search.");
 				if (!response.IsSuccessStatusCode) throw new SignInException(provider.Name + " returned HTTP " + status + ". Check model access and API billing.");
 				var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 				var parsed = Parse(text);

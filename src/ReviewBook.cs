@@ -71,7 +71,7 @@ public sealed class ContactReview {
             // matches it.
             return DateTimeOffset.TryParseExact(ReviewedAt, "o", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out reviewed)
                 ? reviewed.Date
-                : (DateTime?)null;
+                : null;
         }
     }
     // Prefers explicit report location and falls back to the assessment's City/State line.
@@ -205,7 +205,7 @@ public sealed class ReviewBook {
         // ToDictionary throws when two stored records share a key; WithRecords replaces by key, so
         // keys stay unique there.
         var saved = Records.ToDictionary(entry => entry.Key, StringComparer.Ordinal);
-        var minuteCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        var keyCounts = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var contact in contacts) {
             DateTime date;
             // A failed parse leaves date as DateTime.MinValue, which the ConnectedDate setter
@@ -217,8 +217,8 @@ public sealed class ReviewBook {
             // duplicate URLs in one export share one key.
             if (contact.ProfileUrl == null) {
                 int ordinal;
-                minuteCounts.TryGetValue(baseKey, out ordinal);
-                minuteCounts[baseKey] = ordinal + 1;
+                keyCounts.TryGetValue(baseKey, out ordinal);
+                keyCounts[baseKey] = ordinal + 1;
                 // The ordinal counts earlier URL-less contacts with the same base key in this
                 // export, so two identical rows get "...\n0" and "...\n1"; reordering or removing
                 // a row in a later export can shift which saved review attaches to which row.

@@ -70,14 +70,14 @@ static class ReviewWordExport {
 			string previousResults = null, OutreachReport previousReport = null) {
 		using (var archive = Prepare(archivePath, "Reviewed LinkedIn Connections", null,
 				ReviewBook.Ordered(records.Where(row => row.Archived)).ToArray(), true))
-		using (var working = PrepareOutreach(resultsPath, results))
+		using (var resultsFile = PrepareOutreach(resultsPath, results))
 		using (var report = reportPath == null ? null : PrepareOutreach(reportPath, closedReport))
 		using (var previousArchived = previousArchive == null ? null : Prepare(previousArchive,
 				"Reviewed LinkedIn Connections", null, ReviewBook.Ordered(previousRecords).ToArray(), true))
-		using (var previousWorking = previousResults == null ? null : PrepareOutreach(previousResults, previousReport)) {
+		using (var previousResultsFile = previousResults == null ? null : PrepareOutreach(previousResults, previousReport)) {
 			// Install order is fixed: the previous-period files first, then the archive, results
 			// and closed report. Files that were not requested are dropped here.
-			var pending = new[] { previousArchived, previousWorking, archive, working, report }.Where(file => file != null).ToArray();
+			var pending = new[] { previousArchived, previousResultsFile, archive, resultsFile, report }.Where(file => file != null).ToArray();
 			try {
 				foreach (var file in pending) file.Install();
 				commit();
