@@ -34,7 +34,7 @@ internal sealed partial class AccountsWindow : Form
     {
         if (!guidedAccept.Enabled || !CheckLicenseAccess() || !FlushWorkspace()) return;
         PendingSend saved = new PendingSend(); saved.Contact = currentReview; saved.Message = draft.Text; saved.Assessment = reviewAssessment; saved.Source = reviewAssessmentSource; saved.Analysis = evidence.Source;
-        try { store.Save("guided-pending-send", saved); } catch (Exception error) { if (!IsOperationError(error)) throw; SetFeedback("The pending send could not be saved. Try accepting the draft again.", Red); return; }
+        try { store.Save(PendingSend.StorageKey, saved); } catch (Exception error) { if (!IsOperationError(error)) throw; SetFeedback("The pending send could not be saved. Try accepting the draft again.", Red); return; }
         pendingSend = saved;
         UpdateControls();
         await OpenPendingSend();

@@ -116,7 +116,7 @@ sealed partial class AccountsWindow : Form {
 		// memory.
 		if (!CheckLicenseAccess()) return false;
 		try {
-			store.Forget("guided-pending-send");
+			store.Forget(PendingSend.StorageKey);
 		} catch (Exception error) {
 			if (!IsOperationError(error)) throw;
 			SetFeedback("The pending send could not be cleared. Retry the confirmation.", Red);
@@ -127,7 +127,7 @@ sealed partial class AccountsWindow : Form {
 	}
 	void LoadPendingSend() {
 		try {
-			pendingSend = store.Read<PendingSend>("guided-pending-send");
+			pendingSend = store.Read<PendingSend>(PendingSend.StorageKey);
 			// A saved pending send whose contact is no longer pending in the queue is stale and is
 			// dropped on load.
 			if (pendingSend != null && !reviewView.IsPending(pendingSend.Contact.Key))
@@ -404,7 +404,7 @@ sealed partial class AccountsWindow : Form {
 		};
 		ReadProviderConnection();
 		try {
-			var exaConnection = store.Read<AiApiConnection>("api-exa-search");
+			var exaConnection = store.Read<AiApiConnection>(ProspectWebResearch.KeyStore);
 			webResearchKey = exaConnection == null ? null : exaConnection.Key;
 		} catch (Exception error) {
 			if (!IsOperationError(error)) throw;

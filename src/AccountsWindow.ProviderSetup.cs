@@ -94,7 +94,7 @@ internal sealed partial class AccountsWindow : Form {
             // open indefinitely and access may have lapsed meanwhile.
             if (!CheckLicenseAccess()) return;
             if (choice == DialogResult.Abort) {
-                try { store.Forget("api-exa-search"); }
+                try { store.Forget(ProspectWebResearch.KeyStore); }
                 catch (Exception error) when (IsOperationError(error)) {
                     MessageBox.Show(this, "Windows could not remove the Exa key.", Text); return; }
                 // The cached key is cleared only after the store removal succeeds, so a failed
@@ -116,7 +116,7 @@ internal sealed partial class AccountsWindow : Form {
                 // License access is rechecked inside the work item so nothing is stored if access
                 // was lost while the test search ran.
                 if (!CheckLicenseAccess()) return;
-                store.Save("api-exa-search",
+                store.Save(ProspectWebResearch.KeyStore,
                     new AiApiConnection {Key = candidate});
                 webResearchKey = candidate;
                 SetFeedback("Exa connected. Outreach will now search public sources for each contact.", Green);

@@ -328,7 +328,7 @@ internal sealed partial class AccountsWindow : Form {
     private void LoadProjects() {
         // A missing store entry starts an empty project book. A read error keeps the previous
         // book, which may be null.
-        try { projectBook = store.Read<OutreachProjectBook>("outreach-projects") ?? new OutreachProjectBook(); }
+        try { projectBook = store.Read<OutreachProjectBook>(OutreachProjectBook.StorageKey) ?? new OutreachProjectBook(); }
         catch (Exception exception) {
             if (!IsOperationError(exception)) throw;
             SetFeedback("Saved projects could not be read. Reopen OutNet to try again.", Red);
@@ -338,7 +338,7 @@ internal sealed partial class AccountsWindow : Form {
 
     private bool SaveProjects(OutreachProjectBook updated) {
         if (!CheckLicenseAccess()) return false;
-        try { store.Save("outreach-projects", updated); }
+        try { store.Save(OutreachProjectBook.StorageKey, updated); }
         catch (Exception exception) {
             if (!IsOperationError(exception)) throw;
             SetFeedback("OutNet could not save your projects and chat history. Try again.", Red);

@@ -123,7 +123,7 @@ sealed class OutreachReportDialog : Form {
             // The new list goes to the store first, and the in-memory array is replaced only after
             // the save succeeds. If the save fails, the dialog still shows exactly what is on
             // disk.
-            try { store.Save("outreach-exchanges", next.ToArray()); }
+            try { store.Save(OutreachExchange.StorageKey, next.ToArray()); }
             catch (Exception error) {
                 // Only file errors are reported to the user and swallowed. Any other exception is
                 // rethrown so it is not hidden behind the save message.
